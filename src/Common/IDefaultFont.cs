@@ -1,0 +1,7 @@
+namespace DoDaWord.Common
+{
+    public interface IDefaultFont
+    {
+        string GetDefaultFontFamily();
+    }
+}

@@ -1,0 +1,11 @@
+using Xamarin.Forms;
+
+namespace DoDaWord
+{
+    public class TransparentWebView : WebView
+    {
+        public TransparentWebView() : base()
+        {
+        }
+    }
+}
