@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using DoDaWord.Common.Model;
 using Game = DoDaWord.Common.Model.Game;
 using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
 
 namespace DoDaWord
 {
@@ -94,8 +93,8 @@ namespace DoDaWord
               this.DoDaWordPage.CanTryStartGame = false;
             }
             if (this.DoDaWordPage.GameMgrViewType == DoDaWord.Common.Model.GameMgr.View.GAME ||
-                this.DoDaWordPage.GameMgrViewType >= DoDaWord.Common.Model.GameMgr.View.GAME_NEW_WORDS &&
-                this.DoDaWordPage.GameMgrViewType <= DoDaWord.Common.Model.GameMgr.View.GAME_REJECT_WORDS)
+                this.DoDaWordPage.GameMgrViewType >= DoDaWord.Common.Model.GameMgr.View.INSTR_FIRST &&
+                this.DoDaWordPage.GameMgrViewType <= DoDaWord.Common.Model.GameMgr.View.INSTR_LAST)
             {
               this.DoDaWordPage?.SkCanvasView?.InvalidateSurface();
             }

@@ -5,9 +5,6 @@ using Xamarin.Forms;
 using DoDaWord.Common.Model;
 using SkiaSharp;
 using System.Threading.Tasks;
-using DoDaWord.DodaWordDotCom.InAppBilling;
-using DoDaWord.DodaWordDotCom.Instructions;
-using DoDaWord.DodaWordDotCom.Results;
 
 namespace DoDaWord
 {

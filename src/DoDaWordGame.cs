@@ -1,5 +1,4 @@
 using DoDaWord.Common.Model;
-using DoDaWord.Common.Model.State;
 using Newtonsoft.Json;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;
@@ -55,7 +54,7 @@ namespace DoDaWord
             }
             else
             {
-                _webView.Source = "http://www.word-game.example";
+                _webView.Source = url;
             }
             GridToTheRight.Children.Add(_webView);
         }
@@ -313,7 +312,7 @@ namespace DoDaWord
 
         async void OnBtnEvent(DoDaWord.Common.Model.GameMgr.BtnEvent btnEvent)
         {
-            if (btnEvent == BtnEvent.Start)
+            if (btnEvent == BtnEvent.PlayAgain)
             {
                 DoDaWordPage.App.TimesGameStarted++;
                 DependencyService.Get<IAdMgr>().Show(DoDaWordPage.App.GameMgr.Games.Count, DoDaWordPage.App.TimesGameStarted, () =>
@@ -341,7 +340,7 @@ namespace DoDaWord
                 await Navigation.PushAsync(new WebPage("High Scores", DoDaWordPage.App.GameMgr.GetUserHighScoreUrl()));
             }
         }
-        public GamePage(Game game, OpponentsPage opponentsPage)
+        public GamePage(Game game, OpponentsPage opponentsPage = null)
             : base("Game")
         {
             _opponentsPage = opponentsPage;

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using DoDaWord.Common.Model;
 using SkiaSharp.Views.Forms;
-using DoDaWord.Common.WebApi;
+using User = DoDaWord.Common.WebApi.User;
 using SkiaSharp;
 
 namespace DoDaWord
@@ -135,7 +135,7 @@ namespace DoDaWord
             Cancel,
         }
 
-        public async Task<bool> RegisterUserInteractive(RegisterEntries dlgEntriesToUpdate, bool automatic=false)
+        public async Task<bool> RegisterUserInteractive(RegisterEntries dlgEntriesToUpdate = null, bool automatic=false)
         {
             var mbxRandomUsername = (object)null;
             var done = false;
@@ -273,7 +273,7 @@ namespace DoDaWord
             return await email.Task;
         }
 
-        public async Task GetGamesFromServerSaveThemAndRefreshAsync(object dlg)
+        public async Task GetGamesFromServerSaveThemAndRefreshAsync(object dlg = null)
         {
             if (App.Settings.Username.Length > 0)
             {
@@ -375,7 +375,7 @@ namespace DoDaWord
             return CreateButton(null, null, text);
         }
 
-        public static DoDaWordButton CreateButton(string iconText, string bigIconText, string text)
+        public static DoDaWordButton CreateButton(string iconText, string bigIconText, string text = null)
         {
             return new DoDaWordButton(iconText, bigIconText, text);
         }

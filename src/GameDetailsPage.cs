@@ -32,7 +32,7 @@ namespace DoDaWord
           if (word.Tiles?.Any(x => x?.TileType == DoDaWord.Common.Model.Tile.TileTypes.TIMES_TWO) == true)
             scoreFactor = " / X2";
           Label labelGame = DoDaWordPage.CreateLabel($"Word: {word.GetWordString().ToUpper()} Score: {word.GetWordScore()} State: {word.WordStatus.ToString()}{scoreFactor}");
-          if (word.WordStatus != DoDaWord.Common.Model.Word.WordStatuses.ACCEPTABLE)
+          if (word.WordStatus != DoDaWord.Common.Model.Word.WordStatuses.VALID)
             labelGame.TextColor = Color.Red;
           content.Children.Add(labelGame);
         }

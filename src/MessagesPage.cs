@@ -16,7 +16,7 @@ namespace DoDaWord
         // Need to sycn the populatemessege and removedeleteefromlist
         private object _lockPopulate;
 
-        public MessagesPage(Game game) : base("Messages")
+        public MessagesPage(Game game = null) : base("Messages")
         {
             _lblTo = CreateLabel("To: ");
             _lblToUsername = CreateLabel("");
@@ -82,7 +82,7 @@ namespace DoDaWord
                 {
                     if (_entryMessage.IsFocused)
                     {
-                        if (key == DoDaWord.Common.Model.GameMgr.Key.Enter && keyExtra == DoDaWord.Common.Model.GameMgr.KeyExtra.NONE)
+                        if (key == DoDaWord.Common.Model.GameMgr.Key.Enter && keyExtra == DoDaWord.Common.Model.GameMgr.KeyExtra.None)
                         {
                             OnBtn(_btnSend);    // enter
                         }

@@ -2,9 +2,9 @@ using System;
 
 namespace DoDaWord.Common.Model
 {
-	public class EnumExtensions
+	public static class EnumExtensions
 	{
-		public static T ParseEnum<T>(string value)
+		public static T ParseEnum<T>(this string value)
 		{
 			return (T)Enum.Parse(typeof(T), value, true);
 		}

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using static DoDaWord.Common.Game;
+using static DoDaWord.Common.Model.Game;
 
 namespace DoDaWord.Common.Model
 {

@@ -65,7 +65,7 @@ namespace DoDaWord.Common.Model
             CachedBg = new SKBitmap(1, 1);
             CleanCachedBg = new SKBitmap(1, 1);
 
-            MessageMgr = new Common.MessageMgr();
+            MessageMgr = new MessageMgr();
             MessageMgr.LoadFromFile(settings.Username);
             _clientType = clientType;
             _demoMgr = new DemoMgr();
@@ -431,7 +431,7 @@ namespace DoDaWord.Common.Model
                 double gameRemainingSeconds = 60 - (game.MyGamePart.GameLevels.LastOrDefault()?.RemainingSeconds ?? 0);
                 if (gameRemainingSeconds < 8)
                 {
-                    var col = Utils.IsPrinomex() ? Utils.GoldenColorSK : Common.Utils.ConsonantBtnInfo.Text;
+                    var col = Utils.IsPrinomex() ? Utils.GoldenColorSK : Utils.ConsonantBtnInfo.Text;
                     double trp = 255 * ((8 - gameRemainingSeconds) / 8);
                     trp = trp > 127 ? 255 : trp * 2;
                     col = new SKColor(col.Red, col.Green, col.Blue, (byte)trp);
@@ -439,7 +439,7 @@ namespace DoDaWord.Common.Model
                     using (SKPaint paint = new SKPaint())
                     {
                         paint.TextSize = btnEmSize;
-                        paint.Typeface = DoDaWord.Common.Utils.GetDoDaWordSKTypeFace();
+                        paint.Typeface = Utils.GetDoDaWordSKTypeFace();
                         paint.TextAlign = SKTextAlign.Center;
                         paint.Color = col;
                         Utils.DrawText(infoStr, gr, paint, btnRect);
@@ -460,7 +460,7 @@ namespace DoDaWord.Common.Model
                 double goodWordSecs = (now.ToUniversalTime() - _goodWord.CreatedDateUtc).Value.TotalSeconds;
                 if (goodWordSecs < RENDER_GOOD_WORD_TIME)
                 {
-                    var col = Utils.IsPrinomex() ? Utils.GoldenColorSK : Common.Utils.ConsonantBtnInfo.Text;
+                    var col = Utils.IsPrinomex() ? Utils.GoldenColorSK : Utils.ConsonantBtnInfo.Text;
                     double trp = 255 * ((RENDER_GOOD_WORD_TIME - goodWordSecs) / 8);
                     trp = trp > 127 ? 255 : trp * 2;
                     col = new SKColor(col.Red, col.Green, col.Blue, (byte)trp);
@@ -468,7 +468,7 @@ namespace DoDaWord.Common.Model
                     using (SKPaint paint = new SKPaint())
                     {
                         paint.TextSize = btnEmSize;
-                        paint.Typeface = DoDaWord.Common.Utils.GetDoDaWordSKTypeFace();
+                        paint.Typeface = Utils.GetDoDaWordSKTypeFace();
                         paint.TextAlign = SKTextAlign.Center;
                         paint.Color = col;
                         Utils.DrawText(infoStr, gr, paint, btnRect);
@@ -501,7 +501,7 @@ namespace DoDaWord.Common.Model
                         cvs.Clear();
                         using (var paint = new SKPaint { TextSize = statusMsgRect.Height / 2.7f })
                         {
-                            paint.Color = Utils.IsPrinomex() ? SKColors.White : Common.Utils.ConsonantBtnInfo.Text;
+                            paint.Color = Utils.IsPrinomex() ? SKColors.White : Utils.ConsonantBtnInfo.Text;
                             Utils.DrawText(statusMsgStr, cvs, paint, new SKRect(0, 0, statusMsgRect.Width, statusMsgRect.Height));
                         }
                     }
@@ -512,7 +512,7 @@ namespace DoDaWord.Common.Model
                 statusMsgBtnRect.Bottom = statusMsgBtnRect.Top + timeRect.Height / 10;
                 if (!Utils.IsPrinomex())
                 {
-                    using (var paint = new SKPaint { Color = Common.Utils.ConsonantBtnInfo.Bottom })
+                    using (var paint = new SKPaint { Color = Utils.ConsonantBtnInfo.Bottom })
                     {
                         gr.DrawRect(statusMsgBtnRect, paint);
                     }
@@ -521,7 +521,7 @@ namespace DoDaWord.Common.Model
                 if (game.MyGamePart.GameLevels.Any())
                 {
                     statusMsgBtnRect.Right = statusMsgBtnRect.Left + (float)(statusMsgBtnRect.Width * (60 - Math.Min(60, Math.Max(0, Math.Round(game.MyGamePart.GameLevels.Last().RemainingSeconds)))) / 60);
-                    using (var paint = new SKPaint { Color = Utils.IsPrinomex() ? Utils.GoldenColorSK : Common.Utils.SelectedBtnInfo.Bottom })
+                    using (var paint = new SKPaint { Color = Utils.IsPrinomex() ? Utils.GoldenColorSK : Utils.SelectedBtnInfo.Bottom })
                     {
                         gr.DrawRect(statusMsgBtnRect, paint);
                     }
@@ -530,7 +530,7 @@ namespace DoDaWord.Common.Model
                 var score2Rect = new SKRect(timeRect.Left, timeRect.Bottom - timeRect.Height / 10, timeRect.Right, timeRect.Bottom);
                 if (!Utils.IsPrinomex())
                 {
-                    using (var paint = new SKPaint { Color = Common.Utils.SelectedBtnInfo.Bottom })
+                    using (var paint = new SKPaint { Color = Utils.SelectedBtnInfo.Bottom })
                     {
                         gr.DrawRect(score2Rect, paint);
                     }
@@ -540,7 +540,7 @@ namespace DoDaWord.Common.Model
                 {
                     score2Rect.Right = score2Rect.Left + score2Rect.Width * game.MyGamePart.GetScore() / game.GetTotalScore();
                 }
-                using (var paint = new SKPaint { Color = Utils.IsPrinomex() ? Utils.GoldenColorSK : Common.Utils.ConsonantBtnInfo.Bottom })
+                using (var paint = new SKPaint { Color = Utils.IsPrinomex() ? Utils.GoldenColorSK : Utils.ConsonantBtnInfo.Bottom })
                 {
                     gr.DrawRect(score2Rect, paint);
                 }
@@ -697,12 +697,12 @@ namespace DoDaWord.Common.Model
                     drawRect = GetBtnImageRect(drawRect);
                     if (item == OffOn.Off)
                     {
-                        RenderBtnHelper(gr, Common.Utils.SelectedBtnInfo, drawRect, "", 1);
+                        RenderBtnHelper(gr, Utils.SelectedBtnInfo, drawRect, "", 1);
                         gr.DrawBitmap(SoundOffImage, new SKRect(0, 0, GamePlayImage.Width, GamePlayImage.Height), drawRect);
                     }
                     else
                     {
-                        RenderBtnHelper(gr, Common.Utils.ConsonantBtnInfo, drawRect, "", 1);
+                        RenderBtnHelper(gr, Utils.ConsonantBtnInfo, drawRect, "", 1);
                         gr.DrawBitmap(SoundOnImage, new SKRect(0, 0, GamePlayImage.Width, GamePlayImage.Height), drawRect);
                     }
                 }
@@ -738,12 +738,12 @@ namespace DoDaWord.Common.Model
                         drawRect = GetBtnImageRect(drawRect);
                         if (item == OffOn.Off)
                         {
-                            RenderBtnHelper(gr, Common.Utils.SelectedBtnInfo, drawRect, "", 1);
+                            RenderBtnHelper(gr, Utils.SelectedBtnInfo, drawRect, "", 1);
                             gr.DrawBitmap(GamePlayImage, new SKRect(0, 0, GamePlayImage.Width, GamePlayImage.Height), drawRect);
                         }
                         else
                         {
-                            RenderBtnHelper(gr, Common.Utils.ConsonantBtnInfo, drawRect, "", 1);
+                            RenderBtnHelper(gr, Utils.ConsonantBtnInfo, drawRect, "", 1);
                             gr.DrawBitmap(GamePauseImage, new SKRect(0, 0, GamePauseImage.Width, GamePauseImage.Height), drawRect);
                         }
                     }
@@ -854,14 +854,14 @@ namespace DoDaWord.Common.Model
             var str = GetBtnStrForView(game, btnNo, now, ref emphase, view);
             if (str.Length > 0)
             {
-                btnColorInfo = (Common.Utils.ConsonantBtnInfo);
+                btnColorInfo = (Utils.ConsonantBtnInfo);
                 if (game.SelectedTileboardTiles.Where(x => x.Tile.TileType == Tile.TileTypes.CHAR).Count() >= game?.GetMinWordLength() && game?.MyGamePart?.CurrState == State.States.RUNNING)
                 {
-                    btnColorInfo = Common.Utils.SelectedBtnInfo;
+                    btnColorInfo = Utils.SelectedBtnInfo;
                 }
                 if (emphase == BtnCacheItem.Emphase.Yes)
                 {
-                    btnColorInfo = Common.Utils.SelectedBtnInfo;
+                    btnColorInfo = Utils.SelectedBtnInfo;
                 }
 
                 BtnCacheItem item = _btnCache.FirstOrDefault(x => x.Matches(str, btnImageRect, btnColorInfo));
@@ -1058,7 +1058,7 @@ namespace DoDaWord.Common.Model
                     shownMsgBoxes.Remove(Game.MsgBoxType.Finished);
                 });
                 await Task.Delay(200);
-                PlaySound(isHighScore ? SoundIds.HIGH_SCORE_ID : SoundIds.GAME_OVER_ID);
+                PlaySound(isHighScore ? SoundIds.FANFARE_ID : SoundIds.END_SOUND_ID);
                 var httpTask = WebApiClient.PostGamesAsync(new Game[] { game }, _settings);
                 if (game.Opponents.Any())
                 {
@@ -1204,9 +1204,9 @@ namespace DoDaWord.Common.Model
             return res;
         }
 
-        public Common.Word CreateWord(Game game, DateTime now)
+        public Word CreateWord(Game game, DateTime now)
         {
-            Common.Word comstate = null;
+            Word comstate = null;
             if (game.MyGamePart.CurrState == State.States.RUNNING && (game.MyGamePart.GameLevels.LastOrDefault()?.RemainingSeconds ?? 0) > 0)
             {
                 if(game.SelectedTileboardTiles.Any())
@@ -1246,7 +1246,7 @@ namespace DoDaWord.Common.Model
                             PlaySound(SoundIds.WORD_ID);
                             game.MyGamePart.GameLevels.Last().Score += wordScore;
                             _statusMessage.UpdateTmpMsg(string.Format(_wordStatusesToStrTemplates[Word.WordStatuses.VALID], wordCandidate.ToUpper(), wordScore));
-                            game.WordScoreMgr.Add(new WordScoreItem(wordCandidate, wordScore, comstate.Tiles.Any(x => x?.TileType == Tile.TileTypes.TIMES_TWO) ? WordScoreItem.Types.WORD_TWO_MUL : WordScoreItem.Types.WORD_NORMAL, DateTime.Now));
+                            game.WordScoreMgr.Add(new WordScoreItem(wordCandidate, wordScore, comstate.Tiles.Any(x => x?.TileType == Tile.TileTypes.TIMES_TWO) ? WordScoreItem.Types.WORD_X2 : WordScoreItem.Types.WORD, DateTime.Now));
                             TileBoardMgr.RemoveSelectedTileboardTilesFromBoard(game);
                         }
                     }
@@ -1485,7 +1485,7 @@ namespace DoDaWord.Common.Model
 
         public Game.StartLevels StrToStartLevel(string str)
         {
-            for (var i = Game.StartLevels.Easy; i < Game.StartLevels.ItemCount; i++)
+            for (var i = Game.StartLevels.Easy; i < Game.StartLevels.Items; i++)
             {
                 if (i.ToString() == str)
                 {
@@ -1513,7 +1513,7 @@ namespace DoDaWord.Common.Model
         public void ShowStartLevelDiaAndSave(bool showCancelBtn, Action refreshView)
         {
             var strs = new List<string>();
-            for (var i = Game.StartLevels.Easy; i < Game.StartLevels.ItemCount; i++)
+            for (var i = Game.StartLevels.Easy; i < Game.StartLevels.Items; i++)
             {
                 strs.Add(i.ToString());
             }
@@ -1523,7 +1523,7 @@ namespace DoDaWord.Common.Model
                 if (msgBoxResult.BtnBottomStr != "Cancel")
                 {
                     Game.StartLevels startLevel = Game.StartLevels.Medium;
-                    for (var i = Game.StartLevels.Easy; i < Game.StartLevels.ItemCount; i++)
+                    for (var i = Game.StartLevels.Easy; i < Game.StartLevels.Items; i++)
                     {
                         if (i.ToString() == msgBoxResult.ResultStrs.First())
                         {

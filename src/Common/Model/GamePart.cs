@@ -4,7 +4,7 @@ using static DoDaWord.Common.Model.GameLevel;
 using static DoDaWord.Common.Model.State;
 using System;
 using System.Linq;
-using static DoDaWord.Common.Game;
+using static DoDaWord.Common.Model.Game;
 
 namespace DoDaWord.Common.Model
 {

@@ -9,7 +9,7 @@ namespace DoDaWord.Common.Model
         object Show(
             string title,
             string msg,
-            IEnumerable<string> btnBottomTexts,
+            IEnumerable<string> btnBottomTexts = null,
             IEnumerable<string> choiceTexts = null,
             IEnumerable<EditText> editText = null,
             Action<MsgBoxResult> btnClicked = null);

@@ -5,9 +5,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using static DoDaWord.Common.Game;
-using static DoDaWord.Common.GameMgr;
-using static DoDaWord.Common.HighScore;
+using static DoDaWord.Common.Model.Game;
+using static DoDaWord.Common.Model.GameMgr;
 
 namespace DoDaWord.Common.Model
 {
@@ -51,7 +50,7 @@ namespace DoDaWord.Common.Model
         public StartLevels StartLevel { get; set; }
         
         public string DictionaryName { get; set; }
-        public string ServerUri { get { return "https://www.tilegame.example/"; } set { } }
+        public string ServerUri { get; set; }
 
         bool _soundIsOn;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using WebApi;
 
 namespace DoDaWord.Common.Model
 {

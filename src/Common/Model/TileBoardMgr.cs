@@ -29,19 +29,19 @@ namespace DoDaWord.Common.Model
         {
             get;
             private set;
-        }
+        } = new Dictionary<Brick.BrickCacheKey, SKBitmap>();
 
         public Dictionary<int, Brick.SelectionIdCacheValue> SelectionIdImageCache
         {
             get;
             private set;
-        }
+        } = new Dictionary<int, Brick.SelectionIdCacheValue>();
 
         public List<Brick> WrongTiles
         {
             get;
             internal set;
-        }
+        } = new List<Brick>();
 
         internal static int GetBrickMargin(SKRectI sceneRect)
         {
@@ -173,7 +173,7 @@ namespace DoDaWord.Common.Model
             {
                 foreach (var brick in tileboardRow)
                 {
-                    if (brick.Tile.TileType == Tile.TileTypes.CHAR)
+                    if (brick.Tile.TileType == Model.Tile.TileTypes.CHAR)
                     {
                         bool isVowel = brick.Tile.IsVowel();
                         bool matchVowel = false;

@@ -1,4 +1,5 @@
 using DoDaWord.Common.IO;
+using DoDaWord.Common.Parser;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

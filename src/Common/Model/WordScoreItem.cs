@@ -36,7 +36,7 @@ namespace DoDaWord.Common.Model
             {
                 string toDisplay = Type == Types.HEADER ? "Word" : Word;
                 SKRect displayRect = new SKRect(renderRect.Left, renderRect.Top, renderRect.Left + halfWidth, renderRect.Top + font.TextSize);
-                font.Color = (Type == Types.WORD || Type == Types.WORD_X2 || Type == Types.HEADER) ? (Utils.IsSimon()) ? SKColors.White : Utils.ConsonantBtnInfo.Bottom : SKColors.Red;
+                font.Color = (Type == Types.WORD || Type == Types.WORD_X2 || Type == Types.HEADER) ? (Utils.IsPrinomex()) ? SKColors.White : Utils.ConsonantBtnInfo.Bottom : SKColors.Red;
                 Utils.DrawText(toDisplay, gr, font, displayRect);
 
                 string scoreToDisplay = "";
@@ -59,15 +59,15 @@ namespace DoDaWord.Common.Model
                         break;
                 }
                 SKRect scoreRect = new SKRect(renderRect.Left + halfWidth, renderRect.Top, renderRect.Left + halfWidth + halfWidth, renderRect.Top + font.TextSize);
-                font.Color = (Utils.IsSimon()) ? SKColors.White : Utils.ConsonantBtnInfo.Bottom;
+                font.Color = (Utils.IsPrinomex()) ? SKColors.White : Utils.ConsonantBtnInfo.Bottom;
                 Utils.DrawText(scoreToDisplay, gr, font, scoreRect);
             }
 
             if (Type == Types.LEVEL)
             {
-                float height = Utils.IsSimon() ? renderRect.Height / 4f : 1f;
+                float height = Utils.IsPrinomex() ? renderRect.Height / 4f : 1f;
                 SKRectI r = SKRectI.Round(new SKRect(renderRect.Left, renderRect.Top + (renderRect.Height - height) / 2, renderRect.Left + 2 * halfWidth, renderRect.Top + (renderRect.Height - height) / 2 + height));
-                if (Utils.IsSimon())
+                if (Utils.IsPrinomex())
                     GameMgr.RenderBtnHelper(gr, Utils.SelectedBtnInfo, r, "", 0, null, null);
                 else
                 {
