@@ -1,6 +1,7 @@
-// Stand-in for Plugin.InAppBilling: a store that always answers unpaid (no products, no purchases, purchases fail).
+// Stand-in for Plugin.InAppBilling: a store that always answers unpaid (the asked products for sale, no purchases, purchases fail).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Plugin.InAppBilling.Abstractions;
 
@@ -17,7 +18,7 @@ namespace Plugin.InAppBilling
             public Task DisconnectAsync() => Task.CompletedTask;
 
             public Task<IEnumerable<InAppBillingProduct>> GetProductInfoAsync(ItemType itemType, params string[] productIds) =>
-                Task.FromResult<IEnumerable<InAppBillingProduct>>(new List<InAppBillingProduct>());
+                Task.FromResult<IEnumerable<InAppBillingProduct>>(productIds.Select(x => new InAppBillingProduct { LocalizedPrice = "$0.99" }).ToList());
 
             public Task<IEnumerable<InAppBillingPurchase>> GetPurchasesAsync(ItemType itemType) =>
                 Task.FromResult<IEnumerable<InAppBillingPurchase>>(new List<InAppBillingPurchase>());
