@@ -125,7 +125,7 @@ namespace GameServer
             app.MapPost("/api/users/register", async (HttpContext context, GameStore store) =>
             {
                 WebApi.User user = await ReadAsync<WebApi.User>(context);
-                string error = user == null ? "Invalid request." : store.AddUser(user.Name, user.NewPassword, user.Email);
+                string error = store.AddUser(user.Name, user.NewPassword, user.Email);
                 if (error != null)
                 {
                     return Json(new WebApi.UsersResponse { Errors = new[] { new WebApi.Error { StrUiError = error } } });
@@ -136,7 +136,7 @@ namespace GameServer
             app.MapPost("/api/users/logon", async (HttpContext context, GameStore store) =>
             {
                 WebApi.User user = await ReadAsync<WebApi.User>(context);
-                string name = user == null ? null : store.CheckLogon(user.Name, user.Password);
+                string name = store.CheckLogon(user.Name, user.Password);
                 if (name == null)
                 {
                     var error = new WebApi.Error { StrUiError = "Wrong username or password." };
@@ -173,10 +173,6 @@ namespace GameServer
                     return Json(new WebApi.GamesResponse { Errors = NotAuthenticated() });
                 }
                 WebApi.GamesRequest request = await ReadAsync<WebApi.GamesRequest>(context);
-                if (request == null)
-                {
-                    return Json(new WebApi.GamesResponse { Errors = Invalid() });
-                }
                 return Json(new WebApi.GamesResponse { Games = store.PostGames(user, request.Games) });
             });
 
@@ -216,10 +212,6 @@ namespace GameServer
                     return Json(new WebApi.MessagesResponse { Errors = NotAuthenticated() });
                 }
                 WebApi.MessagesRequest request = await ReadAsync<WebApi.MessagesRequest>(context);
-                if (request == null)
-                {
-                    return Json(new WebApi.MessagesResponse { Errors = Invalid() });
-                }
                 return Json(new WebApi.MessagesResponse { Messages = store.PostMessages(user, request.Messages) });
             });
 
@@ -231,10 +223,6 @@ namespace GameServer
                     return Json(new WebApi.GeneralResponse { Errors = NotAuthenticated() });
                 }
                 WebApi.RegisterPushUriRequest request = await ReadAsync<WebApi.RegisterPushUriRequest>(context);
-                if (request == null)
-                {
-                    return Json(new WebApi.GeneralResponse { Errors = Invalid() });
-                }
                 store.SetDeviceSettings(user, request.Items);
                 return Json(new WebApi.GeneralResponse());
             });
@@ -257,24 +245,11 @@ namespace GameServer
             };
         }
 
-        private static List<WebApi.Error> Invalid()
-        {
-            return new List<WebApi.Error> { new WebApi.Error { StrUiError = "Invalid request." } };
-        }
-
-        // The body as T with Newtonsoft.Json, as the client writes it; null if it isn't valid.
-        private static async Task<T> ReadAsync<T>(HttpContext context) where T : class
+        // The body as T with Newtonsoft.Json, as the client writes it.
+        private static async Task<T> ReadAsync<T>(HttpContext context)
         {
             using var reader = new StreamReader(context.Request.Body);
-            string body = await reader.ReadToEndAsync();
-            try
-            {
-                return JsonConvert.DeserializeObject<T>(body);
-            }
-            catch (JsonException)
-            {
-                return null;
-            }
+            return JsonConvert.DeserializeObject<T>(await reader.ReadToEndAsync());
         }
 
         private static IResult Json(object value)

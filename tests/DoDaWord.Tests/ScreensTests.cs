@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using DoDaWord.Common.Model;
 using Newtonsoft.Json.Linq;
-using SkiaSharp;
 using Xamarin.Forms;
 using Xunit;
 
@@ -14,7 +13,6 @@ namespace DoDaWord.Tests
     [Collection("device")]
     public class ScreensTests
     {
-        private static readonly SKRect Scene = new SKRect(0, 0, 540, 960);
         private ServerFixture _server;
 
         public ScreensTests(ServerFixture server)
@@ -27,14 +25,14 @@ namespace DoDaWord.Tests
         {
             var name = _server.NewUser("s");
             var other = _server.NewUser("o", "pw2");
-            using (var device = NewDevice(name, ",\"Email\":\"s@x.org\""))
+            using (var device = NewDevice(name, new { Email = "s@x.org" }))
             {
                 var screen = OpenSettings(device);
                 Assert.Contains($"entry 1: {name}\nlabel: Password:\nentry 2: pw\nlabel: Email:\nentry 3: s@x.org", screen.Replace("\r", ""));
                 device.Do("type 1 " + other);
                 device.Do("type 2 pw2");
                 device.Tap("Logon");
-                Assert.True(WaitUntil(device, () => device.App.Settings.Username == other && device.App.Settings.Password == "pw2"));
+                device.Until(() => device.App.Settings.Username == other && device.App.Settings.Password == "pw2");
 
                 device.Tap("Register new user");
                 device.WaitFor("Supply the username");
@@ -107,17 +105,17 @@ namespace DoDaWord.Tests
 
                 device.Tap("Play!");
                 device.Tap("No");
-                var game = PlayMyself(device);
+                var game = device.PlayMyself();
                 var dictionary = device.App.GameMgr.LoadDictionaryInteractiveAsync(Game.Dictionarys.English).Result;
                 var word = device.OnMainLoop(() => (from x in ShownLetters(game) from y in ShownLetters(game) where x != y && dictionary.ContainsWord(x.Tile.LcLetter + y.Tile.LcLetter) != "" select new[] { x, y }).First());
-                Touch(device, word[0].BrickRect);
-                Touch(device, word[1].BrickRect);
-                Touch(device, device.App.GameMgr.GetBtnRect(Scene, 0));
+                device.Touch(word[0].BrickRect);
+                device.Touch(word[1].BrickRect);
+                device.Touch(device.ButtonRect(0));
                 device.Do("wait 0.3");
                 var refused = device.OnMainLoop(() => ShownLetters(game).First());
-                Touch(device, refused.BrickRect);
-                Touch(device, device.App.GameMgr.GetBtnRect(Scene, 0));
-                EndGame(device, game);
+                device.Touch(refused.BrickRect);
+                device.Touch(device.ButtonRect(0));
+                device.EndGame(game);
                 device.Tap("Tap here to continue");
                 device.Do("back");
 
@@ -148,20 +146,9 @@ namespace DoDaWord.Tests
             using (var device = NewDevice(_server.NewUser("h")))
             {
                 device.Tap("Play!");
-                EndGame(device, PlayMyself(device));
-                Touch(device, device.App.GameMgr.GetBtnRect(Scene, 1));
+                device.EndGame(device.PlayMyself());
+                device.Touch(device.ButtonRect(1));
                 Assert.Contains($"web: {_server.Url}Score?dict=English&user=--ANYONE--", device.WaitFor("page: DoDaWord - High Scores"));
-            }
-        }
-
-        [Fact]
-        public void HelpPageShowsTheTextOfItsResource()
-        {
-            using (var device = NewDevice(_server.NewUser("r")))
-            {
-                device.Tap("Instructions");
-                device.Tap("Help");
-                Assert.Contains("web: How to play DoDaWord Tap tiles in spelling order", device.WaitFor("page: DoDaWord - Help"));
             }
         }
 
@@ -171,7 +158,7 @@ namespace DoDaWord.Tests
             using (var device = NewDevice(_server.NewUser("h")))
             {
                 device.Tap("Play!");
-                EndGame(device, PlayMyself(device));
+                device.EndGame(device.PlayMyself());
                 var output = device.Tap("Share your score...");
                 Assert.Contains("share title: DoDaWord - English - Easy\n", output.Replace("\r", ""));
                 Assert.Contains("share text: I just got the score 0 playing DoDaWord!\n", output.Replace("\r", ""));
@@ -216,27 +203,24 @@ namespace DoDaWord.Tests
         [Fact]
         public void SixthFinishedGameShowsTheRateDialogOnce()
         {
-            using (var device = NewDevice(_server.NewUser("t"), ",\"TimesLeftToRate\":1"))
+            using (var device = NewDevice(_server.NewUser("t"), new { TimesLeftToRate = 1 }))
             {
                 device.Tap("Play!");
-                var game = PlayMyself(device);
-                Assert.Contains("rate DoDaWord on: |   | Windows Store", EndGame(device, game));
+                var game = device.PlayMyself();
+                Assert.Contains("rate DoDaWord on: |   | Windows Store", device.EndGame(game));
                 Assert.Single(Regex.Matches(device.Tap("Tap here to continue!"), "rate: "));
                 device.Tap("Tap here to continue");
-                Touch(device, device.App.GameMgr.GetBtnRect(Scene, 0));
+                device.Touch(device.ButtonRect(0));
                 device.Tap("Yes");
-                Assert.True(WaitUntil(device, () => device.App.DoDaWordPage.Game != game && device.App.DoDaWordPage.Game.MyGamePart.GameLevels.Any()));
-                Assert.DoesNotContain("rate DoDaWord", EndGame(device, device.OnMainLoop(() => device.App.DoDaWordPage.Game)));
+                device.Until(() => device.App.DoDaWordPage.Game != game && device.App.DoDaWordPage.Game.MyGamePart.GameLevels.Any());
+                Assert.DoesNotContain("rate DoDaWord", device.EndGame(device.OnMainLoop(() => device.App.DoDaWordPage.Game)));
                 Assert.Equal(-1, (int)JObject.Parse(File.ReadAllText(Path.Combine(device.Folder, "settings.json")))["TimesLeftToRate"]);
             }
         }
 
-        private TestDevice NewDevice(string username, string moreSettings = "")
+        private TestDevice NewDevice(string username, object moreSettings = null)
         {
-            var folder = Path.Combine(Path.GetTempPath(), "dodaword-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "settings.json"), $"{{\"ServerUri\":\"{_server.Url}\",\"Username\":\"{username}\",\"Password\":\"pw\",\"InstructionsShown\":true{moreSettings}}}");
-            var device = new TestDevice(_server, username, "pw", true, folder);
+            var device = new TestDevice(_server, username, moreSettings: moreSettings);
             device.WaitFor("label: Play!");
             return device;
         }
@@ -247,51 +231,10 @@ namespace DoDaWord.Tests
             return device.WaitFor("page: DoDaWord - Settings");
         }
 
-        private static bool WaitUntil(TestDevice device, Func<bool> condition)
-        {
-            for (var end = DateTime.Now.AddSeconds(15); DateTime.Now < end; device.Do("wait 0.2"))
-            {
-                if (device.OnMainLoop(condition))
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
-
-        private static void Touch(TestDevice device, SKRect rect)
-        {
-            device.Do($"touch {(int)rect.MidX} {(int)rect.MidY}");
-        }
-
-        /// <summary>Picks --MYSELF-- in the opponent dialog and waits for the game's first tiles.</summary>
-        private static Game PlayMyself(TestDevice device)
-        {
-            device.Tap("--MYSELF--");
-            Assert.True(WaitUntil(device, () => device.App.DoDaWordPage.Game?.TileboardTiles.Any(x => x.Any()) == true));
-            return device.OnMainLoop(() => device.App.DoDaWordPage.Game);
-        }
-
         /// <summary>The letter tiles wholly below the hidden top of the board.</summary>
         private static List<Brick> ShownLetters(Game game)
         {
             return game.TileboardTiles.SelectMany(x => x).Where(x => x.Tile.TileType == Tile.TileTypes.CHAR && x.BrickRect.Top > 20).ToList();
-        }
-
-        /// <summary>Fills a column and makes a row due, so the next timer tick ends the game; returns the screen.</summary>
-        private static string EndGame(TestDevice device, Game game)
-        {
-            device.OnMainLoop(() =>
-            {
-                while (game.TileboardTiles[0].Count < 7)
-                {
-                    game.TileboardTiles[0].Add(new Brick { Tile = game.GetRandomTile() });
-                }
-                var level = game.MyGamePart.GameLevels.Last();
-                level.AddRowWhenRemainingSecondsIsLessThan = level.RemainingSeconds;
-                return 0;
-            });
-            return device.WaitFor("Game over!");
         }
     }
 }

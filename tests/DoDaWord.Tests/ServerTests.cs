@@ -77,11 +77,11 @@ namespace DoDaWord.Tests
             {
                 StartGame(device, "--MYSELF--");
                 var game = FinishLevel(device, 7);
-                Until(() => device.OnMainLoop(() => game.MyGamePart.GameLevels.First().Id > 0 && !game.GetGameBtnText().Contains("Unsent!")));
+                device.Until(() => game.MyGamePart.GameLevels.First().Id > 0 && !game.GetGameBtnText().Contains("Unsent!"));
             }
             using (var device = new TestDevice(_server, user))
             {
-                Until(() => device.OnMainLoop(() => device.App.GameMgr.Games.Any()));
+                device.Until(() => device.App.GameMgr.Games.Any());
                 device.Tap("Games");
                 device.WaitFor("button: Me: 7 (Run)");
             }
@@ -111,7 +111,7 @@ namespace DoDaWord.Tests
             {
                 StartGame(device, $"Me: 0 - {second}: 5 (Run/Run)");
                 device.Tap("Yes");
-                var game = RunningLevel(device);
+                var game = device.RunningGame();
                 Assert.Equal(1, game.MyGamePart.GameLevels.Single().Level);
             }
         }
@@ -140,7 +140,7 @@ namespace DoDaWord.Tests
                 device.Tap(other);
                 device.Tap("Start");
                 device.WaitFor("page: DoDaWord - Game");
-                Until(() => ServerGame(me)?.Opponents.Single().Username == other);
+                device.Until(() => ServerGame(me)?.Opponents.Single().Username == other);
             }
         }
 
@@ -166,7 +166,7 @@ namespace DoDaWord.Tests
             {
                 StartGame(device, $"Me: 0 - {first}: 0 (Run/Run)");
                 device.Tap("Cancel the game");
-                Until(() => ServerGame(second)?.GameParts.Any(x => x.Username == second && x.States.Last().Value == ServerApi.State.States.CANCELED) == true);
+                device.Until(() => ServerGame(second)?.GameParts.Any(x => x.Username == second && x.States.Last().Value == ServerApi.State.States.CANCELED) == true);
                 Assert.Empty(_server.Store.GetGames(first, true, 100, new HashSet<Guid>(), false).Where(x => x.Guid == ServerGame(first).Guid));
             }
         }
@@ -192,10 +192,10 @@ namespace DoDaWord.Tests
                 device.Do("show");
                 device.Do("type 1 Hi back");
                 device.Tap("Send");
-                Until(() => ServerMessages(sender).Any(x => x.FromUsername == receiver && x.Text == "Hi back"));
+                device.Until(() => ServerMessages(sender).Any(x => x.FromUsername == receiver && x.Text == "Hi back"));
                 device.Tap(message);
                 device.Tap("Delete");
-                Until(() => ServerMessages(sender).Single(x => x.Text == "Hello there").States.Any(x => x.Value == ServerApi.Message.State.States.Deleted));
+                device.Until(() => ServerMessages(sender).Single(x => x.Text == "Hello there").States.Any(x => x.Value == ServerApi.Message.State.States.Deleted));
                 Assert.DoesNotContain("Hello there", device.WaitFor("Hi back"));
             }
         }
@@ -210,13 +210,13 @@ namespace DoDaWord.Tests
                 device.WaitFor("page: DoDaWord - Settings");
                 device.Tap("Logon");
                 var address = device.OnMainLoop(() => device.App.Settings.PushAddr);
-                Until(() => _server.Store.DeviceSettings.Any(x => x.UserName == user && x.PushUri == address));
+                device.Until(() => _server.Store.DeviceSettings.Any(x => x.UserName == user && x.PushUri == address));
                 device.Do("back");
                 device.Do("push Hello|Now");
                 device.WaitFor("label: Now");
                 device.Tap("Ok");
                 StartGame(device, "--MYSELF--");
-                var game = RunningLevel(device);
+                var game = device.RunningGame();
                 device.Do("push Hello|Later");
                 device.Do("wait 0.5");
                 Assert.DoesNotContain("Later", device.Do("show"));
@@ -231,7 +231,7 @@ namespace DoDaWord.Tests
         {
             if (!choice.StartsWith("--"))
             {
-                Until(() => device.OnMainLoop(() => device.App.GameMgr.GetGamesThatAreReadyToPlayForMe().Any(x => x.GetGameBtnText() == choice)));
+                device.Until(() => device.App.GameMgr.GetGamesThatAreReadyToPlayForMe().Any(x => x.GetGameBtnText() == choice));
             }
             for (var end = DateTime.Now.AddSeconds(15); !device.Do("tap Play!").Contains("tapped") && !device.Do("tap Games are waiting!").Contains("tapped"); device.Do("wait 0.2"))
             {
@@ -241,17 +241,10 @@ namespace DoDaWord.Tests
             device.Tap(choice);
         }
 
-        private static Game RunningLevel(TestDevice device)
-        {
-            Game game = null;
-            Until(() => (game = device.OnMainLoop(() => device.App.DoDaWordPage?.Game))?.MyGamePart.GameLevels.Any() == true);
-            return game;
-        }
-
         // Lets the running level end with the score after a second.
         private static Game FinishLevel(TestDevice device, int score)
         {
-            var game = RunningLevel(device);
+            var game = device.RunningGame();
             device.OnMainLoop(() =>
             {
                 game.MyGamePart.GameLevels.Last().Score = score;
@@ -282,14 +275,6 @@ namespace DoDaWord.Tests
         private static string Entry(string screen, int number)
         {
             return Line(screen, $"entry {number}: ").Substring($"entry {number}: ".Length);
-        }
-
-        private static void Until(Func<bool> condition, double seconds = 15)
-        {
-            for (var end = DateTime.Now.AddSeconds(seconds); !condition(); System.Threading.Thread.Sleep(200))
-            {
-                Assert.True(DateTime.Now < end, "condition never held");
-            }
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DoDaWord.Common.Model;
-using SkiaSharp;
 using Xunit;
 
 namespace DoDaWord.Tests
@@ -11,8 +10,6 @@ namespace DoDaWord.Tests
     [Collection("device")]
     public class SinglePlayerTests
     {
-        private static readonly SKRect Scene = new SKRect(0, 0, 540, 960);
-
         private ServerFixture _server;
 
         public SinglePlayerTests(ServerFixture server)
@@ -92,10 +89,11 @@ namespace DoDaWord.Tests
         {
             using (var device = new TestDevice(_server, _server.NewUser()))
             {
-                var game = StartGame(device);
+                device.Tap("Play!");
+                var game = device.PlayMyself();
                 Assert.All(device.OnMainLoop(() => game.TileboardTiles.Select(column => column.Count).ToList()), count => Assert.Equal(3, count));
                 device.OnMainLoop(() => Level(game).AddRowWhenRemainingSecondsIsLessThan = Level(game).RemainingSeconds);
-                Until(device, () => game.TileboardTiles.All(column => column.Count == 4));
+                device.Until(() => game.TileboardTiles.All(column => column.Count == 4));
             }
         }
 
@@ -104,10 +102,11 @@ namespace DoDaWord.Tests
         {
             using (var device = new TestDevice(_server, _server.NewUser()))
             {
-                var game = StartGame(device);
+                device.Tap("Play!");
+                var game = device.PlayMyself();
                 var bricks = Spell(device, game, "abc");
                 Assert.Equal(bricks, device.OnMainLoop(() => game.SelectedTileboardTiles.ToList()));
-                Touch(device, bricks[1]);
+                device.Touch(bricks[1]);
                 Assert.Equal(new[] { bricks[0], bricks[2] }, device.OnMainLoop(() => game.SelectedTileboardTiles.ToList()));
             }
         }
@@ -117,10 +116,10 @@ namespace DoDaWord.Tests
         {
             using (var device = new TestDevice(_server, _server.NewUser()))
             {
-                var game = StartGame(device);
+                device.Tap("Play!");
+                var game = device.PlayMyself();
                 var bricks = Spell(device, game, "cat");
-                var wordButton = device.App.GameMgr.GetBtnRect(Scene, 0);
-                Touch(device, wordButton.MidX, wordButton.MidY);
+                device.Touch(device.ButtonRect(0));
                 var score = bricks.Sum(brick => brick.Tile.Points) + 1; // pair bonus 1 for three letters
                 Assert.Equal($"Word CAT is valid! Score: {score}", StatusMessage(device));
                 Assert.Equal(score, device.OnMainLoop(() => Level(game).Score));
@@ -133,7 +132,8 @@ namespace DoDaWord.Tests
         {
             using (var device = new TestDevice(_server, _server.NewUser()))
             {
-                var game = StartGame(device);
+                device.Tap("Play!");
+                var game = device.PlayMyself();
                 var bricks = Spell(device, game, "do2g");
                 device.Do("key Enter");
                 Assert.Equal($"Word DOG is valid! Score: {(bricks.Sum(brick => brick.Tile.Points) + 1) * 2}", StatusMessage(device));
@@ -146,7 +146,8 @@ namespace DoDaWord.Tests
             using (var device = new TestDevice(_server, _server.NewUser()))
             {
                 device.OnMainLoop(() => device.App.Settings.StartLevel = Game.StartLevels.Hard); // words of 3 letters or more
-                var game = StartGame(device);
+                device.Tap("Play!");
+                var game = device.PlayMyself();
                 Spell(device, game, "cat");
                 device.Do("key Space");
                 var score = device.OnMainLoop(() => Level(game).Score);
@@ -169,11 +170,12 @@ namespace DoDaWord.Tests
         {
             using (var device = new TestDevice(_server, _server.NewUser()))
             {
-                var game = StartGame(device);
+                device.Tap("Play!");
+                var game = device.PlayMyself();
                 device.OnMainLoop(() => Level(game).RemainingSeconds = 1);
                 device.WaitFor("label: Level 1 finished!");
                 device.OnMainLoop(() => Level(game).FinishedWaitTime = 0.5);
-                Until(device, () => game.MyGamePart.GetLevel() == 2 && game.TileboardTiles[0].Count == 3);
+                device.Until(() => game.MyGamePart.GetLevel() == 2 && game.TileboardTiles[0].Count == 3);
             }
         }
 
@@ -182,17 +184,17 @@ namespace DoDaWord.Tests
         {
             using (var device = new TestDevice(_server, _server.NewUser()))
             {
-                var game = StartGame(device);
+                device.Tap("Play!");
+                var game = device.PlayMyself();
                 device.OnMainLoop(() => Level(game).Score = 42);
-                FillFirstColumn(device, game);
+                device.EndGame(game);
                 device.WaitFor("Game over! | New High Score: 42 | Old High Score: 0");
                 device.Tap("Tap here to continue");
-                var playAgain = device.App.GameMgr.GetBtnRect(Scene, 0);
-                Touch(device, playAgain.MidX, playAgain.MidY);
+                device.Touch(device.ButtonRect(0));
                 device.Tap("Yes");
                 Game next = null;
-                Until(device, () => (next = device.App.DoDaWordPage.Game) != game && next.TileboardTiles[0].Count > 0);
-                FillFirstColumn(device, next);
+                device.Until(() => (next = device.App.DoDaWordPage.Game) != game && next.TileboardTiles[0].Count > 0);
+                device.EndGame(next);
                 device.WaitFor("Game over! | Your score: 0 | High score: 42");
             }
         }
@@ -202,19 +204,20 @@ namespace DoDaWord.Tests
         {
             using (var device = new TestDevice(_server, _server.NewUser()))
             {
-                var game = StartGame(device);
-                var icons = device.App.GameMgr.GetBtnRect(Scene, 1);
-                Touch(device, icons.Right - icons.Height / 3, icons.MidY);
+                device.Tap("Play!");
+                var game = device.PlayMyself();
+                var icons = device.ButtonRect(1);
+                device.Touch(icons.Right - icons.Height / 3, icons.MidY);
                 device.WaitFor("You may resume the game again after");
                 var remaining = device.OnMainLoop(() => Level(game).RemainingSeconds);
                 device.Do("wait 0.5");
-                Touch(device, icons.Right - icons.Height / 3, icons.MidY);
+                device.Touch(icons.Right - icons.Height / 3, icons.MidY);
                 Assert.Equal(remaining, device.OnMainLoop(() => Level(game).RemainingSeconds));
                 Assert.NotNull(device.OnMainLoop(() => game.PauseTime));
                 device.OnMainLoop(() => game.PauseTime = game.PauseTime.Value.AddSeconds(-31));
-                Touch(device, icons.Right - icons.Height / 3, icons.MidY);
+                device.Touch(icons.Right - icons.Height / 3, icons.MidY);
                 Assert.Null(device.OnMainLoop(() => game.PauseTime));
-                Until(device, () => Level(game).RemainingSeconds < remaining);
+                device.Until(() => Level(game).RemainingSeconds < remaining);
             }
         }
 
@@ -223,15 +226,16 @@ namespace DoDaWord.Tests
         {
             using (var device = new TestDevice(_server, _server.NewUser()))
             {
-                var game = StartGame(device);
-                var icons = device.App.GameMgr.GetBtnRect(Scene, 1);
-                var wordButton = device.App.GameMgr.GetBtnRect(Scene, 0);
-                Touch(device, icons.Left + icons.Height / 3, icons.MidY);
+                device.Tap("Play!");
+                var game = device.PlayMyself();
+                var icons = device.ButtonRect(1);
+                var wordButton = device.ButtonRect(0);
+                device.Touch(icons.Left + icons.Height / 3, icons.MidY);
                 Spell(device, game, "cat");
-                Assert.DoesNotContain("sound:", Touch(device, wordButton.MidX, wordButton.MidY));
-                Touch(device, icons.Left + icons.Height / 3, icons.MidY);
+                Assert.DoesNotContain("sound:", device.Touch(wordButton));
+                device.Touch(icons.Left + icons.Height / 3, icons.MidY);
                 Spell(device, game, "dog");
-                Assert.Contains("sound: WORD_ID", Touch(device, wordButton.MidX, wordButton.MidY));
+                Assert.Contains("sound: WORD_ID", device.Touch(wordButton));
             }
         }
 
@@ -240,11 +244,12 @@ namespace DoDaWord.Tests
         {
             using (var device = new TestDevice(_server, _server.NewUser()))
             {
-                var game = StartGame(device);
+                device.Tap("Play!");
+                var game = device.PlayMyself();
                 device.Do("back");
                 device.WaitFor("label: Do you really want to cancel the game");
                 device.Tap("Yes");
-                Until(device, () => game.MyGamePart.CurrState == State.States.CANCELED);
+                device.Until(() => game.MyGamePart.CurrState == State.States.CANCELED);
             }
         }
 
@@ -256,7 +261,8 @@ namespace DoDaWord.Tests
             Guid guid;
             using (var device = new TestDevice(_server, user))
             {
-                var game = StartGame(device);
+                device.Tap("Play!");
+                var game = device.PlayMyself();
                 device.Do("back");
                 device.Tap("No"); // pauses the game
                 device.WaitFor("The game is paused");
@@ -278,17 +284,6 @@ namespace DoDaWord.Tests
             return game.MyGamePart.GameLevels.Last();
         }
 
-        // Play! and --MYSELF--; returns the game once its first rows are drawn.
-        private static Game StartGame(TestDevice device)
-        {
-            device.Tap("Play!");
-            device.Tap("--MYSELF--");
-            Game game = null;
-            Until(device, () => (game = (device.App.DoDaWordPage as GamePage)?.Game)?.TileboardTiles[0].Count > 0);
-            device.Do("wait 0.2");
-            return game;
-        }
-
         // Puts the letters ('2': the x2 tile) on unselected tiles below the top row (which may be sliding in) and touches them in order.
         private static List<Brick> Spell(TestDevice device, Game game, string letters)
         {
@@ -301,32 +296,8 @@ namespace DoDaWord.Tests
                 }
                 return free;
             });
-            bricks.ForEach(brick => Touch(device, brick));
+            bricks.ForEach(brick => device.Touch(brick));
             return bricks;
-        }
-
-        private static void Touch(TestDevice device, Brick brick)
-        {
-            var rect = device.OnMainLoop(() => brick.BrickRect);
-            Touch(device, rect.MidX, rect.MidY);
-        }
-
-        private static string Touch(TestDevice device, float x, float y)
-        {
-            return device.Do(FormattableString.Invariant($"touch {x} {y}"));
-        }
-
-        // A column of 7 tiles ends the game at the next row check, which is made due now.
-        private static void FillFirstColumn(TestDevice device, Game game)
-        {
-            device.OnMainLoop(() =>
-            {
-                while (game.TileboardTiles[0].Count < 7)
-                {
-                    game.TileboardTiles[0].Add(new Brick { Tile = game.Tiles.First() });
-                }
-                return Level(game).AddRowWhenRemainingSecondsIsLessThan = Level(game).RemainingSeconds;
-            });
         }
 
         private static string StatusMessage(TestDevice device)
@@ -342,14 +313,6 @@ namespace DoDaWord.Tests
                 device.Do("wait 0.1");
             }
             return File.ReadAllBytes(Path.Combine(device.Folder, "screen.png"));
-        }
-
-        private static void Until(TestDevice device, Func<bool> condition)
-        {
-            for (var end = DateTime.Now.AddSeconds(15); !device.OnMainLoop(condition); device.Do("wait 0.1"))
-            {
-                Assert.True(DateTime.Now < end, "condition never held");
-            }
         }
     }
 }

@@ -2,11 +2,16 @@ extern alias GameServerAlias;
 
 using System;
 using System.IO;
+using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading;
+using DoDaWord.Common.Model;
 using GameServerAlias::GameServer;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using SkiaSharp;
 using Xamarin.Forms;
 using Xunit;
 
@@ -52,17 +57,26 @@ namespace DoDaWord.Tests
     /// </summary>
     public sealed class TestDevice : IDisposable
     {
+        /// <summary>The console device's screen, the scene the game page lays its canvas buttons out on.</summary>
+        private static readonly SKRect Scene = new SKRect(0, 0, 540, 960);
+
         public string Folder { get; }
         public App App => (App)Application.Current;
 
-        public TestDevice(ServerFixture server, string username = "", string password = "pw", bool instructionsShown = true, string folder = null)
+        /// <param name="moreSettings">An object whose properties are added to a new settings.json, e.g. new { TimesLeftToRate = 1 }.</param>
+        public TestDevice(ServerFixture server, string username = "", string password = "pw", bool instructionsShown = true, string folder = null, object moreSettings = null)
         {
             Folder = folder ?? Path.Combine(Path.GetTempPath(), "dodaword-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
             var settingsPath = Path.Combine(Folder, "settings.json");
             if (!File.Exists(settingsPath))
             {
-                File.WriteAllText(settingsPath, JsonConvert.SerializeObject(new { ServerUri = server.Url, Username = username, Password = password, InstructionsShown = instructionsShown }));
+                var settings = JObject.FromObject(new { ServerUri = server.Url, Username = username, Password = password, InstructionsShown = instructionsShown });
+                if (moreSettings != null)
+                {
+                    settings.Merge(JObject.FromObject(moreSettings));
+                }
+                File.WriteAllText(settingsPath, settings.ToString(Formatting.None));
             }
             Directory.SetCurrentDirectory(Folder);
             DoDaWord.Platform.Program.Setup();
@@ -126,6 +140,86 @@ namespace DoDaWord.Tests
                 Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
             }
             return result;
+        }
+
+        /// <summary>Waits until condition, evaluated on the app's main loop, holds; an exception it throws fails the test.</summary>
+        public void Until(Func<bool> condition, double seconds = 15)
+        {
+            Exception error = null;
+            bool Holds() => OnMainLoop(() =>
+            {
+                try
+                {
+                    return condition();
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                    return false;
+                }
+            });
+            for (var end = DateTime.Now.AddSeconds(seconds); !Holds(); Do("wait 0.1"))
+            {
+                if (error != null)
+                {
+                    ExceptionDispatchInfo.Capture(error).Throw();
+                }
+                Assert.True(DateTime.Now < end, "condition never held");
+            }
+        }
+
+        public string Touch(float x, float y)
+        {
+            return Do(FormattableString.Invariant($"touch {x} {y}"));
+        }
+
+        /// <summary>Touches the centre of the rect.</summary>
+        public string Touch(SKRect rect)
+        {
+            return Touch(rect.MidX, rect.MidY);
+        }
+
+        /// <summary>Touches the centre of the brick, where it is drawn now.</summary>
+        public string Touch(Brick brick)
+        {
+            return Touch(OnMainLoop(() => brick.BrickRect));
+        }
+
+        /// <summary>The game page's canvas button: 0 the word / play again button, 1 the icons / check scores button.</summary>
+        public SKRect ButtonRect(int index)
+        {
+            return App.GameMgr.GetBtnRect(Scene, index);
+        }
+
+        /// <summary>Waits until the game page shows a game with its first tiles and returns it once they are drawn.</summary>
+        public Game RunningGame()
+        {
+            Game game = null;
+            Until(() => (game = (App.DoDaWordPage as GamePage)?.Game)?.TileboardTiles.Any(column => column.Any()) == true);
+            Do("wait 0.2");
+            return game;
+        }
+
+        /// <summary>Picks --MYSELF-- in the opponent dialog and returns the game once its first tiles are drawn.</summary>
+        public Game PlayMyself()
+        {
+            Tap("--MYSELF--");
+            return RunningGame();
+        }
+
+        /// <summary>Fills the first column to 7 tiles and makes a row due, so the next row check ends the game; returns the screen.</summary>
+        public string EndGame(Game game)
+        {
+            OnMainLoop(() =>
+            {
+                while (game.TileboardTiles[0].Count < 7)
+                {
+                    game.TileboardTiles[0].Add(new Brick { Tile = game.Tiles.First() });
+                }
+                var level = game.MyGamePart.GameLevels.Last();
+                return level.AddRowWhenRemainingSecondsIsLessThan = level.RemainingSeconds;
+            });
+            return WaitFor("Game over!");
         }
 
         public void Dispose()
