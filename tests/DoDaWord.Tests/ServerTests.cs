@@ -2,6 +2,7 @@ extern alias GameServerAlias;
 
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using DoDaWord.Common.Model;
 using Xunit;
@@ -92,13 +93,7 @@ namespace DoDaWord.Tests
         {
             var first = _server.NewUser("first");
             var second = _server.NewUser("second");
-            string folder;
-            using (var device = new TestDevice(_server, first))
-            {
-                folder = device.Folder;
-                StartGame(device, "--ANYONE--");
-                device.WaitFor("You have to wait until opponent has played the level.");
-            }
+            var folder = StartAnyoneGame(first);
             using (var device = new TestDevice(_server, second))
             {
                 StartGame(device, $"Me: 0 - {first}: 0 (Run/Run)");
@@ -172,6 +167,26 @@ namespace DoDaWord.Tests
         }
 
         [Fact]
+        public void AGameTheOtherPlayerCancelsLeavesTheFirstPlayersRunningGames()
+        {
+            var first = _server.NewUser("first");
+            var second = _server.NewUser("second");
+            var folder = StartAnyoneGame(first);
+            using (var device = new TestDevice(_server, second))
+            {
+                StartGame(device, $"Me: 0 - {first}: 0 (Run/Run)");
+                device.Tap("Cancel the game");
+                device.Until(() => ServerGame(second)?.GameParts.Any(x => x.Username == second && x.States.Last().Value == ServerApi.State.States.CANCELED) == true);
+            }
+            using (var device = new TestDevice(_server, first, folder: folder))
+            {
+                device.Until(() => !Directory.EnumerateFiles(Path.Combine(folder, "Games")).Any());
+                device.Tap("Games");
+                Assert.DoesNotContain("(Run/", device.WaitFor("page: DoDaWord - Games"));
+            }
+        }
+
+        [Fact]
         public void MessageReachesThePlayerWhoRepliesAndDeletesIt()
         {
             var sender = _server.NewUser("from");
@@ -239,6 +254,17 @@ namespace DoDaWord.Tests
             }
             device.WaitFor("Select opponent");
             device.Tap(choice);
+        }
+
+        // Starts a "--ANYONE--" game for the user in a new folder; returns the folder.
+        private string StartAnyoneGame(string user)
+        {
+            using (var device = new TestDevice(_server, user))
+            {
+                StartGame(device, "--ANYONE--");
+                device.WaitFor("You have to wait until opponent has played the level.");
+                return device.Folder;
+            }
         }
 
         // Lets the running level end with the score after a second.

@@ -55,6 +55,8 @@ namespace DoDaWord.Common.Parser
                     games.Add(NewGame(apiGame));
                 }
             }
+            // a local active game that the server no longer lists was canceled elsewhere
+            ObjectsDiffer |= ResultType == ResultTypes.OnlyIds && games.Any(x => x.Id > 0 && x.IsActive() && !OrEmpty(apiGames).Any(y => y.Id == x.Id));
         }
 
         public List<WebApi.Message> MessagesToApiMessages(ICollection<Message> messages, List<WebApi.Message> apiMessages)
