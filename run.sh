@@ -16,4 +16,4 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/5080) 2>/dev/null; then
 fi
 [ -f "$dir/settings.json" ] || echo '{ "ServerUri": "http://127.0.0.1:5080/" }' > "$dir/settings.json"
 cd "$dir"
-dotnet ../platform/bin/Debug/net10.0/DoDaWord.Platform.dll
+dotnet "$OLDPWD/platform/bin/Debug/net10.0/DoDaWord.Platform.dll"
