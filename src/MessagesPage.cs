@@ -60,7 +60,7 @@ namespace DoDaWord
             _btnSend.Command = new Command(() => { OnBtn(_btnSend); });
             _lblToUsername.BackgroundColor = Utils.IsPrinomex() ? Utils.GoldenColor : Xamarin.Forms.Color.White;
             _lblToUsername.TextColor = Utils.IsPrinomex() ? Xamarin.Forms.Color.White : Xamarin.Forms.Color.Black;
-            _lblToUsername.Text = game?.OpponentParts?.FirstOrDefault()?.Username ?? game?.Opponents?.FirstOrDefault()?.Username ?? "";
+            _lblToUsername.Text = game?.OpponentParts?.FirstOrDefault()?.Username ?? "";
             var mainLayout = new StackLayout()
             {
                 VerticalOptions = LayoutOptions.Start,

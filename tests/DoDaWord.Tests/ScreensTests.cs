@@ -126,7 +126,7 @@ namespace DoDaWord.Tests
                 Assert.Matches($"button: Me: 0 - {bob}:  \\(Run/\\)\nbutton: Me: {score} \\(Fin\\)", screen.Replace("\r", ""));
                 device.Tap($"Me: 0 - {bob}:  (Run/)");
                 device.Tap("Messages");
-                Assert.Contains($"label: To: \nlabel: {bob}\n", device.WaitFor("page: DoDaWord - Messages").Replace("\r", ""));
+                Assert.Contains("label: To: \nlabel: \n", device.WaitFor("page: DoDaWord - Messages").Replace("\r", ""));
                 device.Do("back");
                 device.Tap($"Me: {score} (Fin)");
                 Assert.DoesNotContain("button: Messages", device.WaitFor("button: Details"));
