@@ -97,7 +97,7 @@ namespace DoDaWord.Tests
             Post("me", mine);
             var theirs = Convert<Game>(mine);
             theirs.MyUsername = "you";
-            theirs.GameParts.Add(new GamePart("you", "2.0.49.1", "UWP") { GameLevels = { new GameLevel(1, 7) { Score = 3 } } });
+            theirs.GameParts.Add(new GamePart("you", "2.0.49.1", "UWP") { GameLevels = { new GameLevel(1, 7) { Score = 3, TileRows = { new TileRow { Tiles = { [0] = theirs.Tiles.First(), [2] = theirs.Tiles.ElementAt(2) } } } } } });
             var games = new List<Game> { mine };
             foreach (var score in new[] { 3, 8 })
             {
@@ -107,6 +107,7 @@ namespace DoDaWord.Tests
                 new ApiTranscoder { Username = "me" }.ApiGamesToGames(Convert<List<WebApi.Game>>(_store.GetGames("me", true, 100, new HashSet<Guid>(), false)), games);
                 Assert.Equal(score, games.Single().OpponentParts.Single().GetScore());
                 Assert.Equal(4, mine.MyGamePart.GetScore());
+                Assert.Equal(new[] { "a", null, "c", null, null }, games.Single().OpponentParts.Single().GameLevels.Single().TileRows.Single().Tiles.Select(x => x?.LcLetter));
             }
         }
 

@@ -116,6 +116,7 @@ namespace DoDaWord.Tests
         {
             var me = _server.NewUser("opp");
             var other = _server.NewUser("opp");
+            string folder;
             using (var device = new TestDevice(_server, me))
             {
                 StartGame(device, "--SELECT--");
@@ -136,6 +137,11 @@ namespace DoDaWord.Tests
                 device.Tap("Start");
                 device.WaitFor("page: DoDaWord - Game");
                 device.Until(() => ServerGame(me)?.Opponents.Single().Username == other);
+                folder = device.Folder;
+            }
+            using (var device = new TestDevice(_server, me, folder: folder))
+            {
+                Assert.Equal(new[] { other }, device.OnMainLoop(() => device.App.Settings.Opponents));
             }
         }
 
@@ -221,6 +227,11 @@ namespace DoDaWord.Tests
             var user = _server.NewUser();
             using (var device = new TestDevice(_server, user))
             {
+                device.Until(() => _server.Store.DeviceSettings.Any(x => x.UserName == user)); // delivered at the start
+                lock (_server.Store.SyncRoot)
+                {
+                    _server.Store.DeviceSettings.Clear();
+                }
                 device.Tap(user.Substring(0, 8) + " - Eng - Eas");
                 device.WaitFor("page: DoDaWord - Settings");
                 device.Tap("Logon");
@@ -263,6 +274,7 @@ namespace DoDaWord.Tests
             {
                 StartGame(device, "--ANYONE--");
                 device.WaitFor("You have to wait until opponent has played the level.");
+                device.Until(() => { device.App.DoDaWordPage.OnKeyUp(GameMgr.Key.Enter, GameMgr.KeyExtra.None); return true; }); // no level yet
                 return device.Folder;
             }
         }

@@ -235,7 +235,7 @@ namespace DoDaWord.Common.Model
                 {
                     // sync the levels first
                     // get min level of all running parts
-                    var minActiveLevel = GameParts.Where(x => x.CurrState == State.States.RUNNING).Min(x => (int?)x.GameLevels.Max(y => y?.Level) ?? int.MinValue);
+                    var minActiveLevel = GameParts.Where(x => x.CurrState == State.States.RUNNING).Min(x => (int?)(x.GameLevels.Max(y => y?.Level) ?? int.MinValue));
 
                     if (GetLastActivePart() == MyGamePart && minActiveLevel == myPartLevel)
                     {
@@ -283,14 +283,14 @@ namespace DoDaWord.Common.Model
                 }
             }
 
-            return nextLevel;
+            return ret ? nextLevel : null;
         }
 
         // get last finish time for any level in any part
         internal DateTime GetLastActivityDateUtc()
         {
             // date of level finished
-            var ret1 = GameParts.Select(y => y.GameLevels.LastOrDefault()?.FinishedTimeUtc).Max();
+            var ret1 = GameParts.Select(y => y.GameLevels.Max(x => x?.FinishedTimeUtc)).Max();
             if (!ret1.HasValue)
             {
                 // creation date of game
@@ -348,7 +348,7 @@ namespace DoDaWord.Common.Model
 
         public GamePart GetLastActivePart()
         {
-            return GameParts.Last(x => x.CurrState == State.States.RUNNING);
+            return GameParts.LastOrDefault(x => x.CurrState == State.States.RUNNING);
         }
 
         internal bool AllActivePartsHasStartedLastLevel()

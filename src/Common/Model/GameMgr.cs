@@ -666,7 +666,7 @@ namespace DoDaWord.Common.Model
             SKRect res = new SKRect(btnRect.Right - btnRect.Height * 2 / 3, btnRect.Top + btnRect.Height / 6, btnRect.Right - btnRect.Height * 2 / 3 + btnRect.Height * 2 / 3, btnRect.Top + btnRect.Height / 6 + btnRect.Height * 2 / 3);
             if (touchSize)
             {
-                btnRect.Inflate(btnRect.Width, btnRect.Height);
+                res.Inflate(res.Width, res.Height);
             }
             return res;
         }
@@ -1191,7 +1191,7 @@ namespace DoDaWord.Common.Model
             {
                 if (game.MyGamePart.CurrState == State.States.RUNNING)
                 {
-                    if (game.PauseTime == null && game.MyGamePart.GameLevels.Last().RemainingSeconds > 0)
+                    if (game.PauseTime == null && game.MyGamePart.GameLevels.LastOrDefault()?.RemainingSeconds > 0)
                     {
                         if(!onlyTestIfHandled)
                         {
@@ -1367,6 +1367,8 @@ namespace DoDaWord.Common.Model
                     GamePauseImage = null;
                     GamePlayImage.Dispose();
                     GamePlayImage = null;
+                    DoDaGirlBitmap.Dispose();
+                    DoDaGirlBitmap = null;
                     _cachedStatusMessageBitmap.Dispose();
                     _cachedStatusMessageBitmap = null;
                     foreach (var item in _bmpDbg)
@@ -1461,7 +1463,7 @@ namespace DoDaWord.Common.Model
 
         public string OnOpponentChoosen(string selectedItem, Action<GameMgr.BtnEvent> onBtnEvent)
         {
-            if (selectedItem == "--SMS--")
+            if (selectedItem == s_OpponentChoicesToUiStr[OpponentChoices.MESSAGE])
             {
                 Plugin.Share.CrossShare.Current.Share(new ShareMessage
                 {
@@ -1471,7 +1473,7 @@ namespace DoDaWord.Common.Model
                 });
                 selectedItem = "--MYSELF--";
             }
-            if (selectedItem == "--SELECT--")
+            if (selectedItem == s_OpponentChoicesToUiStr[OpponentChoices.SELECT])
             {
                 onBtnEvent(GameMgr.BtnEvent.SelectOpponent);
             }

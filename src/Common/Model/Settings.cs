@@ -150,7 +150,7 @@ namespace DoDaWord.Common.Model
                 {
                     using (var file = new StreamReader(new IO.FileStream(_s_settingsFilepath, IO.FileMode.Open)))
                     {
-                        settings = JsonConvert.DeserializeObject<Settings>(file.ReadToEnd());
+                        settings = JsonConvert.DeserializeObject<Settings>(file.ReadToEnd(), new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
                         settings = settings != null ? settings : new Settings();
                     }
                 }
@@ -218,6 +218,7 @@ namespace DoDaWord.Common.Model
             }
             if (Opponents.Where(x => opponentNames.Contains(x)).Count() != Opponents.Count())
             {
+                Opponents = opponentNames;
                 propertiesThatChanged.Add(getPropertyInfo<Settings>(x => x.Opponents));
             }
             if (StartLevel != startLevel)

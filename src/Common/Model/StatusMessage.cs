@@ -36,18 +36,18 @@ namespace DoDaWord.Common.Model
 
         public void UpdateTmpMsg(string tmpMsg)
         {
-            _tmpMsgs.Add(tmpMsg);
+            lock (_tmpMsgs) _tmpMsgs.Add(tmpMsg);
 
             Task.Run(async () =>
             {
                 await Task.Delay(3000);
-                _tmpMsgs.Remove(tmpMsg);
+                lock (_tmpMsgs) _tmpMsgs.Remove(tmpMsg);
             });
         }
 
         public string GetStatusMessage()
         {
-            return _tmpMsgs.Any() ? _tmpMsgs.Last() : $"{_scoreStr}";
+            lock (_tmpMsgs) return _tmpMsgs.Any() ? _tmpMsgs.Last() : $"{_scoreStr}";
         }
     }
 }

@@ -37,7 +37,7 @@ namespace DoDaWord.Common.Model
         /// </summary>
         public async System.Threading.Tasks.Task<WebApi.User> GetNewUserAsync(string candidateName)
         {
-            string uri = _serverUri + "api/users?candidateName=" + Uri.EscapeUriString(candidateName);
+            string uri = _serverUri + "api/users?candidateName=" + Uri.EscapeDataString(candidateName);
             string response = await _webClient.GetAsync(uri);
             WebApi.UsersResponse deserializedResponse =
             JsonConvert.DeserializeObject<WebApi.UsersResponse>(response);
@@ -64,7 +64,7 @@ namespace DoDaWord.Common.Model
             WebApi.User webApiUser = new WebApi.User { Name = name, Password = null, NewPassword = password, Email = email };
             string json = JsonConvert.SerializeObject(webApiUser);
             IHttpClientMgr httpClientMgr = DependencyService.Get<IHttpClientMgr>();
-            IHttpClient httpClient = httpClientMgr.Create();
+            using IHttpClient httpClient = httpClientMgr.Create();
             string response = await httpClient.PostAsync(_serverUri + url, "application/json", json);
             WebApi.UsersResponse webApiResponse = JsonConvert.DeserializeObject<WebApi.UsersResponse>(response);
             if (webApiResponse.Errors?.Any() == true)
@@ -209,7 +209,7 @@ namespace DoDaWord.Common.Model
             using (IHttpClient webClient = DependencyService.Get<IHttpClientMgr>().Create())
             {
                 var response = JsonConvert.DeserializeObject<WebApi.UsersResponse>(
-                await webClient.GetAsync(_serverUri + "api/users?searchName=" + Uri.EscapeUriString(partOfUsername)));
+                await webClient.GetAsync(_serverUri + "api/users?searchName=" + Uri.EscapeDataString(partOfUsername)));
 
                 return from x in response.Items select x.Name;
             }
@@ -220,7 +220,7 @@ namespace DoDaWord.Common.Model
             using (IHttpClient webClient = DependencyService.Get<IHttpClientMgr>().Create())
             {
                 var response = JsonConvert.DeserializeObject<WebApi.UsersResponse>(
-                    await webClient.GetAsync(_serverUri + "api/users/" + userName));
+                    await webClient.GetAsync(_serverUri + "api/users/" + Uri.EscapeDataString(userName)));
 
                 return response.Items.FirstOrDefault()?.Name ?? "";
             }
@@ -383,7 +383,7 @@ namespace DoDaWord.Common.Model
                             string onlyIds = ((int)getType == (int)ApiTranscoder.ResultTypes.OnlyIds) ? "&resultType=onlyIds" : "";
                             WebApi.GamesResponse response = JsonConvert.DeserializeObject<WebApi.GamesResponse>(
                                 await webClient.GetAsync(_serverUri + string.Format("api/games?types=active&username="
-                                + name + "&count=100" + onlyIds + "&ignoreGames=" + finalGameGuidsStr
+                                + Uri.EscapeDataString(name) + "&count=100" + onlyIds + "&ignoreGames=" + finalGameGuidsStr
                             )));
 
                             if (response.Errors?.Count() > 0)
@@ -480,6 +480,12 @@ namespace DoDaWord.Common.Model
                 if (response.Errors?.Count() > 0)
                 {
                     await HandleErrors(response.Errors, settings.Username, settings.Password, 0);
+                    response = JsonConvert.DeserializeObject<WebApi.GeneralResponse>(
+                        await webClient.PostAsync(_serverUri + "api/devicesettings/0", "application/json", reqStr));
+                    if (response.Errors?.Count() > 0)
+                    {
+                        await HandleErrors(response.Errors, settings.Username, settings.Password, 1);
+                    }
                 }
             }
         }

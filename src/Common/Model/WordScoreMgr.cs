@@ -60,7 +60,7 @@ namespace DoDaWord.Common.Model
                 {
                     gr.DrawBitmap(gameMgr.CleanCachedBg, wordScoreRect, wordScoreRect);
 
-                    float height = wordScoreRect.Height / 25;
+                    float height = wordScoreRect.Height / (WORD_SCORE_WORD_COUNT + 2);
                     SKRect renderRect = new SKRect(wordScoreRect.Left, wordScoreRect.Top, wordScoreRect.Left + wordScoreRect.Width, wordScoreRect.Top + height);
                     using (SKPaint font = new SKPaint { TextSize = height })
                     {

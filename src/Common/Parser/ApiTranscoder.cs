@@ -152,13 +152,14 @@ namespace DoDaWord.Common.Parser
             }, part);
         }
 
-        // row and word tiles are game tiles, or copies with the same id once read back from file
+        // row and word tiles are game tiles, or copies with the same id once read back from file;
+        // an empty slot stays null so the row keeps its layout, empty slots at the end are left out
         private static List<int?> ToIndexes(Tile[] someTiles, List<Tile> tiles)
         {
-            return someTiles.Where(x => x != null).Select(x =>
+            return someTiles.Take(Array.FindLastIndex(someTiles, x => x != null) + 1).Select(x =>
             {
                 int index = tiles.FindIndex(y => ReferenceEquals(y, x));
-                index = index >= 0 ? index : tiles.FindIndex(y => y.Id == x.Id);
+                index = index >= 0 || x == null ? index : tiles.FindIndex(y => y.Id == x.Id);
                 return index >= 0 ? index : (int?)null;
             }).ToList();
         }
