@@ -17,7 +17,14 @@ namespace DoDaWord.Platform
         public async void Configure(App app)
         {
             _app = app;
-            await UpdatePushAddr(await PushChannel.CreateChannelUriAsync(), false);
+            try
+            {
+                await UpdatePushAddr(await PushChannel.CreateChannelUriAsync(), false);
+            }
+            catch (Exception)
+            {
+                // best effort, tried again at the next start
+            }
         }
 
         public async Task UpdatePushAddr(string key, bool forceUpdate)

@@ -40,7 +40,7 @@ namespace DoDaWord
                             break;
 
                         case Xamarin.Forms.Device.UWP:
-                            fontFamily = $"  url('Assets/Overlock-Regular.ttf') format('truetype');";
+                            fontFamily = $"  src: url('Assets/Overlock-Regular.ttf') format('truetype');";
                             break;
                     }
                     var replaceString = $"@font-face {{" +
@@ -98,7 +98,7 @@ namespace DoDaWord
                 };
                 borderCanvasView.PaintSurface += (object sender, SKPaintSurfaceEventArgs e) =>
                 {
-                    var bitmap = new SKBitmap(e.Info.Width, e.Info.Height);
+                    using var bitmap = new SKBitmap(e.Info.Width, e.Info.Height);
                     using (var canvas = new SKCanvas(bitmap))
                     {
                         canvas.Clear();

@@ -154,6 +154,7 @@ namespace DoDaWord
 
                         await RegisterInteractive(user.Name, user.Password, "");
                         done = await SaveCredentialsGetServerGamesSaveGames(user.Name, user.Password);
+                        choice = new TaskCompletionSource<Choices>(); // the dialog below sets the choice
                     }
                     if (!done)
                     {

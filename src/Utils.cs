@@ -57,7 +57,7 @@ namespace DoDaWord
         {
             get
             {
-                return new Xamarin.Forms.Color(36, 33, 83);
+                return new Xamarin.Forms.Color(36 / 255.0, 33 / 255.0, 83 / 255.0);
             }
         }
 
@@ -73,7 +73,7 @@ namespace DoDaWord
         {
             get
             {
-                return new Xamarin.Forms.Color(206, 149, 54);
+                return new Xamarin.Forms.Color(206 / 255.0, 149 / 255.0, 54 / 255.0);
             }
         }
 
@@ -81,7 +81,7 @@ namespace DoDaWord
         {
             get
             {
-                return new Xamarin.Forms.Color(44, 82, 136);
+                return new Xamarin.Forms.Color(44 / 255.0, 82 / 255.0, 136 / 255.0);
             }
         }
         #endregion Xamarin.Forms.Color
@@ -117,7 +117,7 @@ namespace DoDaWord
 
         public static byte[] GetManifestResourceBytes(string resourceName)
         {
-            Stream stream = Utils.GetManifestResourceStream(resourceName);
+            using Stream stream = Utils.GetManifestResourceStream(resourceName);
             long size = stream.Length;
             byte[] data = new byte[size];
             int itemRead = stream.Read(data, 0, (int)size);
@@ -401,7 +401,7 @@ namespace DoDaWord
         #region Static
         internal static Xamarin.Forms.Color SkColorToColor(SKColor skColor)
         {
-            Xamarin.Forms.Color fColor = new Xamarin.Forms.Color(skColor.Red, skColor.Green, skColor.Blue);
+            Xamarin.Forms.Color fColor = new Xamarin.Forms.Color(skColor.Red / 255.0, skColor.Green / 255.0, skColor.Blue / 255.0);
             return fColor;
         }
 
