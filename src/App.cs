@@ -44,9 +44,9 @@ namespace DoDaWord
       this.InAppBillingMgr = new InAppBillingMgr(this);
       this.ShownMsgBoxes = new Dictionary<Game.MsgBoxType, object>();
       this.Settings = Settings.FromFile();
-      if (this.Settings.Version != "2.0.49.1")
+      if (this.Settings.Version != Common.Globals.c_strVersion)
       {
-        this.Settings.Version = "2.0.49.1";
+        this.Settings.Version = Common.Globals.c_strVersion;
         Task.Run(() => { new Dictionary().DeleteDecompressedDictionaries(); }).Wait();
       }
       this.MsgBoxMgr = new MsgBoxMgr(this);

@@ -165,9 +165,7 @@ namespace DoDaWord.Common.Model
             Dictionary = s_strToDictionary[dictionaryName];
             StartLevel = startLevel;
 
-            var runtimePlatform = "";
-            runtimePlatform = Xamarin.Forms.Device.RuntimePlatform.ToString();
-            GameParts.Add(new GamePart(myUsername, "2.0.49.1", runtimePlatform));
+            GameParts.Add(new GamePart(myUsername, Globals.c_strVersion, Xamarin.Forms.Device.RuntimePlatform));
             WordScoreMgr = new WordScoreMgr();
         }
 

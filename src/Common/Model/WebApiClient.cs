@@ -429,7 +429,7 @@ namespace DoDaWord.Common.Model
                                     // make sure gameParts lengths are adjusted
                                     foreach (var game in (from x in games where !x.GameParts.Any(y => y.Username.Equals(name)) select x).ToList())
                                     {
-                                        game.GameParts.Add(new GamePart(name, "2.0.49.1", Device.RuntimePlatform.ToString()));
+                                        game.GameParts.Add(new GamePart(name, Globals.c_strVersion, Device.RuntimePlatform));
                                     }
 
                                 }
