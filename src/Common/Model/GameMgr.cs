@@ -37,7 +37,7 @@ namespace DoDaWord.Common.Model
         public MessageMgr MessageMgr { get; set; }
         private const int SEND_GAME_RETRY_INTERVAL_MIN = 5;
         private ISoundMgr _soundMgr;
-        private void GameMgr_playSoundsSubmitterM(SoundIds soundId)
+        private void GameMgr_PlaySoundsSubmitter(SoundIds soundId)
         {
         }
         public StatusMessage GetStatusMessage() { return _statusMessage; }
@@ -173,8 +173,8 @@ namespace DoDaWord.Common.Model
             {
                 sceneRect = new SKRect(sceneRect.Left, sceneRect.Top, sceneRect.Left + (sceneRect.Width / 2), sceneRect.Top + sceneRect.Height);
             }
-            var btnHeight = (int)Math.Min(int.MaxValue, emSize * 21);
-            var res = new SKRect(sceneRect.Left + Math.Max(-10000, (sceneRect.Width - btnHeight) / 2), sceneRect.Top + ((sceneRect.Height - btnHeight) / 2), sceneRect.Left + Math.Max(-10000, (sceneRect.Width - btnHeight) / 2) + btnHeight, sceneRect.Top + ((sceneRect.Height - btnHeight) / 2) + btnHeight);
+            var msgBoxSize = (int)Math.Min(int.MaxValue, emSize * 21);
+            var res = new SKRect(sceneRect.Left + Math.Max(-10000, (sceneRect.Width - msgBoxSize) / 2), sceneRect.Top + ((sceneRect.Height - msgBoxSize) / 2), sceneRect.Left + Math.Max(-10000, (sceneRect.Width - msgBoxSize) / 2) + msgBoxSize, sceneRect.Top + ((sceneRect.Height - msgBoxSize) / 2) + msgBoxSize);
             return res;
         }
 
@@ -230,15 +230,15 @@ namespace DoDaWord.Common.Model
             return srcImgRect;
         }
 
-        private SKSize prevBgSizeM;
+        private SKSize _prevBgSize;
         public void RenderBg(SKCanvas gr, SKRect bgRect)
         {
             var bgSize = new SKSize(bgRect.Width, bgRect.Height);
-            SKRect rrr = new SKRect(0, 0, bgSize.Width, bgSize.Height);
+            SKRect cachedBgRect = new SKRect(0, 0, bgSize.Width, bgSize.Height);
 
-            if(bgSize!= prevBgSizeM)
+            if(bgSize!= _prevBgSize)
             {
-                prevBgSizeM = bgSize;
+                _prevBgSize = bgSize;
                 var forList = new SKBitmap[] { CachedBg, CleanCachedBg };
                 foreach (var item in forList)
                 {
@@ -256,12 +256,12 @@ namespace DoDaWord.Common.Model
                     {
                         SKRectI srcImgRect = GetRenderBgSrcImgRect(bgSize);
 
-                        canvas.DrawBitmap(BackgroundImage, srcImgRect, rrr);
+                        canvas.DrawBitmap(BackgroundImage, srcImgRect, cachedBgRect);
                     }
                 }
             }
 
-            gr.DrawBitmap(CachedBg, rrr, bgRect);
+            gr.DrawBitmap(CachedBg, cachedBgRect, bgRect);
         }
 
         public void RenderHideTop(SKCanvas gr, SKRect bgRect, SKRect sceneRect)
@@ -332,13 +332,13 @@ namespace DoDaWord.Common.Model
                 if (view != View.GAME && view!=View.WEB)
                 {
                     var margL = (sceneRect.Width / 2) * 0.1f;
-                    SKRect rrr = new SKRect(sceneRect.Left + margL + sceneRect.Width/2, sceneRect.Top + margL, sceneRect.Right - margL * 2, sceneRect.Bottom - margL * 2);
+                    SKRect girlRect = new SKRect(sceneRect.Left + margL + sceneRect.Width/2, sceneRect.Top + margL, sceneRect.Right - margL * 2, sceneRect.Bottom - margL * 2);
 
                     var srcRect = new SKRect(0, 0, DoDaGirlBitmap.Width, DoDaGirlBitmap.Height);
-                    var newH = rrr.Width / srcRect.Width * srcRect.Height;
-                    rrr = new SKRect(rrr.Left, rrr.Top + (rrr.Height - newH) / 2, rrr.Right, rrr.Bottom - (rrr.Height - newH) / 2);
+                    var newH = girlRect.Width / srcRect.Width * srcRect.Height;
+                    girlRect = new SKRect(girlRect.Left, girlRect.Top + (girlRect.Height - newH) / 2, girlRect.Right, girlRect.Bottom - (girlRect.Height - newH) / 2);
 
-                    gr.DrawBitmap(DoDaGirlBitmap, srcRect, rrr);
+                    gr.DrawBitmap(DoDaGirlBitmap, srcRect, girlRect);
                 }
             }
 
@@ -348,10 +348,9 @@ namespace DoDaWord.Common.Model
         {
             SKRect btnRect = GetBtnRect(sceneRect, 0);
             btnRect.Offset(0, -btnRect.Height * 2);
-            var ddt = DateTime.Now;
 
-            var btnHeight = new SKSize(btnRect.Width / 2, btnRect.Height);
-            SKRect rect = new SKRect(btnRect.Left + (btnRect.Width - btnHeight.Width) / 2, btnRect.Top + (btnRect.Height - btnHeight.Height) / 2, btnRect.Left + (btnRect.Width - btnHeight.Width) / 2 + btnHeight.Width, btnRect.Top + (btnRect.Height - btnHeight.Height) / 2 + btnHeight.Height);
+            var textSize = new SKSize(btnRect.Width / 2, btnRect.Height);
+            SKRect rect = new SKRect(btnRect.Left + (btnRect.Width - textSize.Width) / 2, btnRect.Top + (btnRect.Height - textSize.Height) / 2, btnRect.Left + (btnRect.Width - textSize.Width) / 2 + textSize.Width, btnRect.Top + (btnRect.Height - textSize.Height) / 2 + textSize.Height);
 
             if (countDbg % 100 == 0)
             {
@@ -367,23 +366,23 @@ namespace DoDaWord.Common.Model
                     using (SKCanvas cvs = new SKCanvas(_bmpDbg[0]))
                     {
                         paint.Color = SKColors.White;
-                        var zzz = new SKRect(0, 0, rect.Width, 0.03f * sceneRect.Width);
-                        cvs.DrawRect(zzz, paint);
+                        var textRect = new SKRect(0, 0, rect.Width, 0.03f * sceneRect.Width);
+                        cvs.DrawRect(textRect, paint);
                         paint.Color = SKColors.Black;
-                        Utils.DrawText(str, cvs, paint, zzz);
+                        Utils.DrawText(str, cvs, paint, textRect);
                     }
                 }
                 _prevRenderSpan = 0;
             }
-            _prevRenderSpan += (int)(now - prevRenderTimeM).TotalMilliseconds;
-            prevRenderTimeM = now;
+            _prevRenderSpan += (int)(now - _prevRenderTime).TotalMilliseconds;
+            _prevRenderTime = now;
 
             var ppt = SKPointI.Round(new SKPoint(0, rect.Top));
             gr.DrawBitmap(_bmpDbg[0], ppt.X, ppt.Y);
 
             btnRect.Offset(0, btnRect.Height);
-            var btnHeightTwo = new SKSize(btnRect.Width / 2, btnRect.Height);
-            SKRect rectTwo = new SKRect(btnRect.Left + (btnRect.Width - btnHeightTwo.Width) / 2, btnRect.Top + (btnRect.Height - btnHeightTwo.Height) / 2, btnRect.Left + (btnRect.Width - btnHeightTwo.Width) / 2 + btnHeightTwo.Width, btnRect.Top + (btnRect.Height - btnHeightTwo.Height) / 2 + btnHeightTwo.Height);
+            var textSizeTwo = new SKSize(btnRect.Width / 2, btnRect.Height);
+            SKRect rectTwo = new SKRect(btnRect.Left + (btnRect.Width - textSizeTwo.Width) / 2, btnRect.Top + (btnRect.Height - textSizeTwo.Height) / 2, btnRect.Left + (btnRect.Width - textSizeTwo.Width) / 2 + textSizeTwo.Width, btnRect.Top + (btnRect.Height - textSizeTwo.Height) / 2 + textSizeTwo.Height);
 
             if (countDbg % 100 == 0)
             {
@@ -398,10 +397,10 @@ namespace DoDaWord.Common.Model
                     using (SKCanvas cvs = new SKCanvas(_bmpDbg[1]))
                     {
                         paint.Color = SKColors.White;
-                        var zzz = new SKRect(0, 0, rectTwo.Width, 0.03f * sceneRect.Width);
-                        cvs.DrawRect(zzz, paint);
+                        var textRect = new SKRect(0, 0, rectTwo.Width, 0.03f * sceneRect.Width);
+                        cvs.DrawRect(textRect, paint);
                         paint.Color = SKColors.Black;
-                        Utils.DrawText(strTwo, cvs, paint, zzz);
+                        Utils.DrawText(strTwo, cvs, paint, textRect);
                     }
                 }
                 _renderMsecs = 0;
@@ -415,24 +414,24 @@ namespace DoDaWord.Common.Model
         {
             if (view == View.GAME)
             {
-                string oldOrMix = (game.Opponents.Any() ? " - " : "");
-                string bgCol = ", ";
-                string isPlurarl = game.Opponents.Any() ? "s" : "";
+                string opponentSep = (game.Opponents.Any() ? " - " : "");
+                string sep = ", ";
+                string plural = game.Opponents.Any() ? "s" : "";
                 SKRect btnRect = GetBtnRect(sceneRect, 0);
                 btnRect.Offset(0, -btnRect.Height * 3);
-                string infoStr = "Player" + isPlurarl + ": " + game.MyGamePart.Username + oldOrMix + (string.Join(bgCol, game.OpponentParts.Select(x => x.Username))) + "\r\n"
-                    + $"Score{isPlurarl}:  {game.MyGamePart.GetScore()}{oldOrMix}{string.Join(bgCol, game.OpponentParts.Select(x => x.GetScore().ToString()))}" + "\r\n"
-                    + $"Level{isPlurarl}:  {game.MyGamePart.GetLevel()}{oldOrMix}{string.Join(bgCol, game.OpponentParts.Select(x => x.GetLevel().ToString()))}" + "\r\n"
+                string infoStr = "Player" + plural + ": " + game.MyGamePart.Username + opponentSep + (string.Join(sep, game.OpponentParts.Select(x => x.Username))) + "\r\n"
+                    + $"Score{plural}:  {game.MyGamePart.GetScore()}{opponentSep}{string.Join(sep, game.OpponentParts.Select(x => x.GetScore().ToString()))}" + "\r\n"
+                    + $"Level{plural}:  {game.MyGamePart.GetLevel()}{opponentSep}{string.Join(sep, game.OpponentParts.Select(x => x.GetLevel().ToString()))}" + "\r\n"
                     + $"Type: {game.Dictionary.ToString()}-{game.StartLevel}" + "\r\n"
                     + $"Min. word len: {game.GetMinWordLength()}" + "\r\n"
                     ;
                 var btnEmSize = GetBtnEmSize(sceneRect);
 
-                double gameRemainingSeconds = 60 - (game.MyGamePart.GameLevels.LastOrDefault()?.RemainingSeconds ?? 0);
-                if (gameRemainingSeconds < 8)
+                double levelElapsedSeconds = GameLevel.LEVEL_SECONDS - (game.MyGamePart.GameLevels.LastOrDefault()?.RemainingSeconds ?? 0);
+                if (levelElapsedSeconds < RENDER_GAME_INFO_SECONDS)
                 {
                     var col = Utils.IsPrinomex() ? Utils.GoldenColorSK : Utils.ConsonantBtnInfo.Text;
-                    double trp = 255 * ((8 - gameRemainingSeconds) / 8);
+                    double trp = 255 * ((RENDER_GAME_INFO_SECONDS - levelElapsedSeconds) / RENDER_GAME_INFO_SECONDS);
                     trp = trp > 127 ? 255 : trp * 2;
                     col = new SKColor(col.Red, col.Green, col.Blue, (byte)trp);
 
@@ -520,7 +519,7 @@ namespace DoDaWord.Common.Model
 
                 if (game.MyGamePart.GameLevels.Any())
                 {
-                    statusMsgBtnRect.Right = statusMsgBtnRect.Left + (float)(statusMsgBtnRect.Width * (60 - Math.Min(60, Math.Max(0, Math.Round(game.MyGamePart.GameLevels.Last().RemainingSeconds)))) / 60);
+                    statusMsgBtnRect.Right = statusMsgBtnRect.Left + (float)(statusMsgBtnRect.Width * (GameLevel.LEVEL_SECONDS - Math.Min(GameLevel.LEVEL_SECONDS, Math.Max(0, Math.Round(game.MyGamePart.GameLevels.Last().RemainingSeconds)))) / GameLevel.LEVEL_SECONDS);
                     using (var paint = new SKPaint { Color = Utils.IsPrinomex() ? Utils.GoldenColorSK : Utils.SelectedBtnInfo.Bottom })
                     {
                         gr.DrawRect(statusMsgBtnRect, paint);
@@ -620,7 +619,7 @@ namespace DoDaWord.Common.Model
                                     emphase = BtnCacheItem.Emphase.Yes;
                                 }
 
-                                if (this.TileBoardMgr.GetMaxBricksInRow(game) == 7)
+                                if (this.TileBoardMgr.GetMaxBricksInRow(game) == TileBoardMgr.MAX_ROWS)
                                 {
                                     if (game.MyGamePart.GameLevels.Last().AddRowWhenRemainingSecondsIsLessThan - game.MyGamePart.GameLevels.Last().RemainingSeconds < 4)
                                     {
@@ -774,7 +773,6 @@ namespace DoDaWord.Common.Model
         public const float BTN_SIDE_BORDER_FRACTION = 0.125f;
         public static SKRect RenderBtnHelper(SKCanvas gr, BtnColorInfo? btnColorInfo, SKRect btnImageBmpRect, string str, float btnEmSize, SKColor? textColor = null, string fontName = null)
         {
-            float btnHeight = btnEmSize;
 
             var marginFactW = 0.085f;
             var marginFactH = 0.085f;
@@ -785,7 +783,7 @@ namespace DoDaWord.Common.Model
                 marginFactH = 0f;
             }
 
-            SKRect rrr = new SKRect(
+            SKRect textRect = new SKRect(
                 btnImageBmpRect.Left + btnImageBmpRect.Height * marginFactW - btnImageBmpRect.Height * SHADE_FRACTION, 
                 btnImageBmpRect.Top + btnImageBmpRect.Height * marginFactH - btnImageBmpRect.Height * SHADE_FRACTION, 
                 btnImageBmpRect.Left + btnImageBmpRect.Height * marginFactW - btnImageBmpRect.Height * SHADE_FRACTION + (btnImageBmpRect.Width - BTN_SIDE_TRANSP_FRACTION * btnImageBmpRect.Height) - btnImageBmpRect.Height * marginFactW * 2,
@@ -832,16 +830,16 @@ namespace DoDaWord.Common.Model
                             float shadow = 1;
                             paint3.TextAlign = SKTextAlign.Center;
                             paint3.Color = SKColors.Black;
-                            gr.DrawText(str, rrr.Left + (rrr.Width) / 2 + shadow, rrr.Top + (rrr.Height) / 2 + 0.6f * charHeight / 2 + shadow, paint3);
+                            gr.DrawText(str, textRect.Left + (textRect.Width) / 2 + shadow, textRect.Top + (textRect.Height) / 2 + 0.6f * charHeight / 2 + shadow, paint3);
                             paint3.Color = btnColorInfo.Value.Text;
                             paint3.TextAlign = SKTextAlign.Center;
-                            gr.DrawText(str, rrr.Left + (rrr.Width) / 2, rrr.Top + (rrr.Height) / 2 + 0.6f * charHeight / 2, paint3);
+                            gr.DrawText(str, textRect.Left + (textRect.Width) / 2, textRect.Top + (textRect.Height) / 2 + 0.6f * charHeight / 2, paint3);
                         }
                     }
                 }
             }
 
-            return rrr;
+            return textRect;
         }
 
         public enum BtnEvent { PlayAgain, CheckHighScore, SelectOpponent }
@@ -907,8 +905,8 @@ namespace DoDaWord.Common.Model
                     game.MyGamePart.UpdateGameLevelRemainingSeconds(now, prevNow, game);
                     if (game.MyGamePart.CurrState == State.States.RUNNING)
                     {
-                        GameLevel podium = game.MyGamePart.GameLevels.LastOrDefault();
-                        if (podium?.RemainingSeconds > 0)
+                        GameLevel lastGameLevel = game.MyGamePart.GameLevels.LastOrDefault();
+                        if (lastGameLevel?.RemainingSeconds > 0)
                         {
                             if(game.PauseTime != null)
                             {
@@ -923,7 +921,7 @@ namespace DoDaWord.Common.Model
                             {
                                 if (game.MyGamePart.GameLevels.Last().RemainingSeconds <= game.MyGamePart.GameLevels.Last().AddRowWhenRemainingSecondsIsLessThan)
                                 {
-                                    if (TileBoardMgr.GetMaxBricksInRow(game) >= 7)
+                                    if (TileBoardMgr.GetMaxBricksInRow(game) >= TileBoardMgr.MAX_ROWS)
                                     {
                                         await ChangeToStateFinished(game, shownMsgBoxes);
                                     }
@@ -937,7 +935,7 @@ namespace DoDaWord.Common.Model
                         }
                         else if (game.MyGamePart.GameLevels.Any())
                         {
-                            if (podium.FinishedTimeUtc != null)
+                            if (lastGameLevel.FinishedTimeUtc != null)
                             {
                                 if (!(shownMsgBoxes.ContainsKey(Game.MsgBoxType.WaitingForLevel) || shownMsgBoxes.ContainsKey(Game.MsgBoxType.HasError)))
                                 {
@@ -992,8 +990,8 @@ namespace DoDaWord.Common.Model
             HighScoreTextState highScoreTxtState = HighScoreTextState.FIRST;
             if (firstTime == false)
             {
-                var dtt = now.ToUniversalTime().AddSeconds(1);
-                if (dtt > game.MyGamePart.GameLevels.Last().FinishedTimeUtc)
+                var oneSecondLaterUtc = now.ToUniversalTime().AddSeconds(1);
+                if (oneSecondLaterUtc > game.MyGamePart.GameLevels.Last().FinishedTimeUtc)
                 {
                     highScoreTxtState = (HighScoreTextState)((now.Second % 3) == 0 ? HighScoreTextState.HIDE : HighScoreTextState.SHOW);
                 }
@@ -1030,8 +1028,8 @@ namespace DoDaWord.Common.Model
                     var haveAllCompleted = game.GameParts.Count() == game.GameParts.Where(x => x.IsInAFinalState()).Count();
                     if(haveAllCompleted)
                     {
-                        bool havigMyBestScore = game.MyGamePart.GetScore() > game.OpponentParts.Max(x => x.GetScore());
-                        msg = $"Game over!\r\nYou {(havigMyBestScore? "won" : "lost")}!\r\n" + $"Your score: {game.MyGamePart.GetScore()} Opp. score: {game.OpponentParts.Max(x => x?.GetScore())}\r\n" + $"Your high score: {_settings.HighScore}\r\n";
+                        bool havingMyBestScore = game.MyGamePart.GetScore() > game.OpponentParts.Max(x => x.GetScore());
+                        msg = $"Game over!\r\nYou {(havingMyBestScore? "won" : "lost")}!\r\n" + $"Your score: {game.MyGamePart.GetScore()} Opp. score: {game.OpponentParts.Max(x => x?.GetScore())}\r\n" + $"Your high score: {_settings.HighScore}\r\n";
                     }
                     else
                     {
@@ -1045,13 +1043,13 @@ namespace DoDaWord.Common.Model
                         string title = "DoDaWord - " + game.Dictionary.ToString()+ " - " + game.StartLevel.ToString();
                         var message = $"I just got the score {game.MyGamePart.GetScore()} playing DoDaWord!";
                         var url = GetUserHighScoreUrl();
-                        var ssm = new ShareMessage
+                        var shareMessage = new ShareMessage
                         {
                             Title = title,
                             Text = message,
                             Url = url
                         };
-                        Plugin.Share.CrossShare.Current.Share(ssm);
+                        Plugin.Share.CrossShare.Current.Share(shareMessage);
                     }
 
                     MsgBoxMgr.Close(shownMsgBoxes[Game.MsgBoxType.Finished]);
@@ -1206,34 +1204,34 @@ namespace DoDaWord.Common.Model
 
         public Word CreateWord(Game game, DateTime now)
         {
-            Word comstate = null;
+            Word createdWord = null;
             if (game.MyGamePart.CurrState == State.States.RUNNING && (game.MyGamePart.GameLevels.LastOrDefault()?.RemainingSeconds ?? 0) > 0)
             {
                 if(game.SelectedTileboardTiles.Any())
                 { 
-                    comstate = new Word(game.SelectedTileboardTiles.Select(x => x.Tile).ToList(), game.MyGamePart.GameLevels.Last().RemainingSeconds) { CreatedDateUtc = DateTime.UtcNow };
-                    string wordCandidate = comstate.GetWordString();
+                    createdWord = new Word(game.SelectedTileboardTiles.Select(x => x.Tile).ToList(), game.MyGamePart.GameLevels.Last().RemainingSeconds) { CreatedDateUtc = DateTime.UtcNow };
+                    string wordCandidate = createdWord.GetWordString();
                     if (!string.IsNullOrEmpty(WordExistIsInDictionary(wordCandidate)))
                     {
                         if (wordCandidate.Length < game.GetMinWordLength())
                         {
-                            HandleInvalidWord(game, now, comstate, wordCandidate, Word.WordStatuses.TOO_SHORT, WordScoreItem.Types.WORD_SHORT);
+                            HandleInvalidWord(game, now, createdWord, wordCandidate, Word.WordStatuses.TOO_SHORT, WordScoreItem.Types.WORD_SHORT);
                         }
                         else if (game.MyGamePart.GameLevels.Last().Words.Any(x => x.GetWordString() == wordCandidate))
                         {
-                            HandleInvalidWord(game, now, comstate, wordCandidate, Word.WordStatuses.ALREADY_USED, WordScoreItem.Types.WORD_USED);
+                            HandleInvalidWord(game, now, createdWord, wordCandidate, Word.WordStatuses.ALREADY_USED, WordScoreItem.Types.WORD_USED);
                         }
                         else
                         {
-                            comstate.WordStatus = Word.WordStatuses.VALID;
-                            var wordScore = comstate.GetWordScore();
+                            createdWord.WordStatus = Word.WordStatuses.VALID;
+                            var wordScore = createdWord.GetWordScore();
                             if (wordScore >= _settings.MaxWordScore)
                             {
                                 _settings.MaxWordScore = wordScore;
                             }
                             if (wordScore >= _settings.MaxWordScore * 0.8f)
                             {
-                                _goodWord = comstate;
+                                _goodWord = createdWord;
                                 Task.Run(async delegate
                                 {
                                     await Task.Delay(800);
@@ -1246,20 +1244,20 @@ namespace DoDaWord.Common.Model
                             PlaySound(SoundIds.WORD_ID);
                             game.MyGamePart.GameLevels.Last().Score += wordScore;
                             _statusMessage.UpdateTmpMsg(string.Format(_wordStatusesToStrTemplates[Word.WordStatuses.VALID], wordCandidate.ToUpper(), wordScore));
-                            game.WordScoreMgr.Add(new WordScoreItem(wordCandidate, wordScore, comstate.Tiles.Any(x => x?.TileType == Tile.TileTypes.TIMES_TWO) ? WordScoreItem.Types.WORD_X2 : WordScoreItem.Types.WORD, DateTime.Now));
+                            game.WordScoreMgr.Add(new WordScoreItem(wordCandidate, wordScore, createdWord.Tiles.Any(x => x?.TileType == Tile.TileTypes.TIMES_TWO) ? WordScoreItem.Types.WORD_X2 : WordScoreItem.Types.WORD, DateTime.Now));
                             TileBoardMgr.RemoveSelectedTileboardTilesFromBoard(game);
                         }
                     }
                     else
                     {
-                        HandleInvalidWord(game, now, comstate, wordCandidate, Word.WordStatuses.INVALID, WordScoreItem.Types.WORD_WRONG);
+                        HandleInvalidWord(game, now, createdWord, wordCandidate, Word.WordStatuses.INVALID, WordScoreItem.Types.WORD_WRONG);
                     }
 
-                    game.MyGamePart.GameLevels.Last().Words.Add(comstate);
+                    game.MyGamePart.GameLevels.Last().Words.Add(createdWord);
                     game.SelectedTileboardTiles.Clear();
                 }
             }
-            return comstate;
+            return createdWord;
         }
 
         private void HandleInvalidWord(Game game, DateTime now, Word createdWord, string wordCandidate, Word.WordStatuses wordStatus, WordScoreItem.Types wordScoreItemType)
@@ -1279,7 +1277,6 @@ namespace DoDaWord.Common.Model
         private string WordExistIsInDictionary(string word)
         {
             string wordExists = _dictionary.ContainsWord(word);
-            var debugInfo = wordExists.Length;
             return wordExists;
         }
 
@@ -1642,9 +1639,9 @@ namespace DoDaWord.Common.Model
             var existingGames = new[] { new { Guid = "", Filename = "", IsInAFinalState = false } }.Take(0).ToDictionary(x => x.Guid);
             foreach (var item in filesInFolder)
             {
-                var zzz = item.Split(new[] { '.', '\\', '/' }).Select((y,index)=> new { Part=y, Index=index}).ToList();
-                var aa = zzz.First(y => y.Part == "final" || y.Part=="game");
-                existingGames.Add(zzz[aa.Index - 1].Part, new { Guid = zzz[aa.Index - 1].Part, Filename = item, IsInAFinalState = zzz.Any(y => y.Part=="final")});
+                var fileNameParts = item.Split(new[] { '.', '\\', '/' }).Select((y,index)=> new { Part=y, Index=index}).ToList();
+                var typePart = fileNameParts.First(y => y.Part == "final" || y.Part=="game");
+                existingGames.Add(fileNameParts[typePart.Index - 1].Part, new { Guid = fileNameParts[typePart.Index - 1].Part, Filename = item, IsInAFinalState = fileNameParts.Any(y => y.Part=="final")});
             }
 
             foreach (var item in existingGames)
@@ -1758,7 +1755,7 @@ namespace DoDaWord.Common.Model
         public int _renderMsecs = 0;
         private SKBitmap[] _bmpDbg = new SKBitmap[2];
         int countDbg = 0;
-        DateTime prevRenderTimeM;
+        DateTime _prevRenderTime;
         private string _prevStatusMessage = "";
         private SKBitmap _cachedStatusMessageBitmap = new SKBitmap(1, 1);
         private List<BtnCacheItem> _btnCache = new List<BtnCacheItem>();
