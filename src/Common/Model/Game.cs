@@ -288,15 +288,15 @@ namespace DoDaWord.Common.Model
         internal DateTime GetLastActivityDateUtc()
         {
             // date of level finished
-            var ret1 = GameParts.Select(y => y.GameLevels.Max(x => x?.FinishedTimeUtc)).Max();
-            if (!ret1.HasValue)
+            var lastFinishedTimeUtc = GameParts.Select(y => y.GameLevels.Max(x => x?.FinishedTimeUtc)).Max();
+            if (!lastFinishedTimeUtc.HasValue)
             {
                 // creation date of game
                 return GameParts.Max(x => x.CreatedDateUtc);
             }
             else
             {
-                return ret1.Value;
+                return lastFinishedTimeUtc.Value;
             }
         }
         public bool IsActive()
@@ -310,14 +310,14 @@ namespace DoDaWord.Common.Model
         public string GetGameBtnText()
         {
             var sep = ", ";
-            var ret5 = Opponents.Any() ? " - " : string.Empty;
-            var ret6 = Opponents.Any() ? ": " : string.Empty;
-            var ret7 = Opponents.Any() ? "/" : string.Empty;
+            var opponentsSep = Opponents.Any() ? " - " : string.Empty;
+            var scoresSep = Opponents.Any() ? ": " : string.Empty;
+            var statesSep = Opponents.Any() ? "/" : string.Empty;
 
-            var ret4 = (GameParts.All(x => x.CurrState == State.States.FINISHED) && OpponentParts.Any() && MyGamePart.GetScore() > OpponentParts.Max(x => x.GetScore())) ? "Win! " : "";
-            var ret8 = TriedSendingAtTime != null ? "Unsent! " : "";
+            var winStr = (GameParts.All(x => x.CurrState == State.States.FINISHED) && OpponentParts.Any() && MyGamePart.GetScore() > OpponentParts.Max(x => x.GetScore())) ? "Win! " : "";
+            var unsentStr = TriedSendingAtTime != null ? "Unsent! " : "";
 
-            return ret8 + ret4 + $"Me: {MyGamePart.GetScore()}{ret5}" + string.Join(sep, OpponentParts.Select(x => x.Username).DefaultIfEmpty(Opponents.FirstOrDefault()?.Username)) + ret6 + string.Join(sep, OpponentParts.Select(x => x.GetScore())) + $" ({State.StateToGameBtnText[MyGamePart.CurrState.Value]}{ret7}" + string.Join(sep, OpponentParts.Select(x => State.StateToGameBtnText[x.CurrState.Value])) + ")";
+            return unsentStr + winStr + $"Me: {MyGamePart.GetScore()}{opponentsSep}" + string.Join(sep, OpponentParts.Select(x => x.Username).DefaultIfEmpty(Opponents.FirstOrDefault()?.Username)) + scoresSep + string.Join(sep, OpponentParts.Select(x => x.GetScore())) + $" ({State.StateToGameBtnText[MyGamePart.CurrState.Value]}{statesSep}" + string.Join(sep, OpponentParts.Select(x => State.StateToGameBtnText[x.CurrState.Value])) + ")";
         }
 
         private static Dictionary<StartLevels, int> _s_startLevelToMinWordLen = new Dictionary<Game.StartLevels, int>() { { StartLevels.Easy, 2 }, { StartLevels.Medium, 2 }, { StartLevels.Hard, 3 } };
@@ -366,7 +366,7 @@ namespace DoDaWord.Common.Model
 
             var tileRows = GetLevelTileRows(MyGamePart.GameLevels.Last().Level);
             var hasNoTileRows = !tileRows.Any();
-            for (var addRow = AddRow.First; (int)addRow <= (int)AddRow.Third; addRow++)
+            for (var addRow = AddRow.First; addRow <= AddRow.Third; addRow++)
             {
                 if ((addRow == AddRow.First) // always first row 
                     || ((addRow == AddRow.Second) && tileBoardMgr.GetMaxBricksInRow(this) == 1)

@@ -90,9 +90,9 @@ namespace DoDaWord.Common.Model
                     bool shouldGet = true;
                     for (ApiTranscoder.ResultTypes getType = ApiTranscoder.ResultTypes.OnlyIds;
                         getType <= ApiTranscoder.ResultTypes.Full && shouldGet;
-                        getType = (ApiTranscoder.ResultTypes)((int)getType + 1))
+                        getType++)
                     {
-                        string onlyIds = ((int)getType == (int)ApiTranscoder.ResultTypes.OnlyIds) ? "&resultType=onlyIds" : "";
+                        string onlyIds = (getType == ApiTranscoder.ResultTypes.OnlyIds) ? "&resultType=onlyIds" : "";
                         WebApi.MessagesResponse response = JsonConvert.DeserializeObject<WebApi.MessagesResponse>(
                             await webClient.GetAsync(_serverUri + string.Format("api/messages?" + onlyIds))
                         );
@@ -103,7 +103,7 @@ namespace DoDaWord.Common.Model
                                                                        select "ErrorType:" + x.ErrorType + "  StrUiError:" + x.StrUiError + "\r\n\r\n"));
                         }
 
-                        if ((int)getType == (int)ApiTranscoder.ResultTypes.OnlyIds)
+                        if (getType == ApiTranscoder.ResultTypes.OnlyIds)
                         {
                             shouldGet = true;
 
@@ -116,11 +116,11 @@ namespace DoDaWord.Common.Model
 
                             var ids = from x in (response.Messages?? WebApi.MessagesResponse.MessagesEmpty) select x.Id;
                             var idsLookup = ids.ToLookup(x => x);
-                            List<Message> missingMessages = (from x in messages where idsLookup.Contains(x.Id) || x.Id < 0 select x).ToList();
-                            if(missingMessages.Count != messages.Count)
+                            List<Message> remainingMessages = (from x in messages where idsLookup.Contains(x.Id) || x.Id < 0 select x).ToList();
+                            if(remainingMessages.Count != messages.Count)
                             {
                                 messages.Clear();
-                                ((List<Message>)messages).AddRange(missingMessages);
+                                ((List<Message>)messages).AddRange(remainingMessages);
                             }
 
                             apiTranscoder.ApiMessagesToMessages(response.Messages, messages);
@@ -279,7 +279,7 @@ namespace DoDaWord.Common.Model
                     while (retryCount < 2)
                     {
                         string uri = _serverUri + "api/games";
-                        WebApi.GamesRequest gr = new WebApi.GamesRequest();
+                        WebApi.GamesRequest gamesRequest = new WebApi.GamesRequest();
 
                         ApiTranscoder apiTranscoder = new ApiTranscoder
                         {
@@ -287,7 +287,7 @@ namespace DoDaWord.Common.Model
                             Username = settings.Username
                         };
 
-                        gr.Games = apiTranscoder.GamesToApiGames(gamesToSend, null);
+                        gamesRequest.Games = apiTranscoder.GamesToApiGames(gamesToSend, null);
 
                         JsonSerializerSettings jss = new JsonSerializerSettings
                         {
@@ -297,7 +297,7 @@ namespace DoDaWord.Common.Model
 
                         jss.Converters.Add(new TileAndStateJsonConverter());
 
-                        string reqStr = JsonConvert.SerializeObject(gr, jss);
+                        string reqStr = JsonConvert.SerializeObject(gamesRequest, jss);
 
                         WebApi.GamesResponse response = JsonConvert.DeserializeObject<WebApi.GamesResponse>(
                             await webClient.PostAsync(uri, "application/json", reqStr));
@@ -371,16 +371,16 @@ namespace DoDaWord.Common.Model
                         bool shouldGet = true;
                         for (ApiTranscoder.ResultTypes getType = ApiTranscoder.ResultTypes.OnlyIds;
                             getType <= ApiTranscoder.ResultTypes.Full && shouldGet;
-                            getType = (ApiTranscoder.ResultTypes)((int)getType + 1))
+                            getType++)
                         {
 
                             var finalGameGuids = from x in games where !x.IsActive() select x.Guid;
-                            var guids = finalGameGuids.ToLookup(x => x);
+                            var finalGuids = finalGameGuids.ToLookup(x => x);
 
                             string finalGameGuidsStr = String.Join(",",
                                 from x in finalGameGuids.ToLookup(x => x) select String.Format("{0}", x.Key));
 
-                            string onlyIds = ((int)getType == (int)ApiTranscoder.ResultTypes.OnlyIds) ? "&resultType=onlyIds" : "";
+                            string onlyIds = (getType == ApiTranscoder.ResultTypes.OnlyIds) ? "&resultType=onlyIds" : "";
                             WebApi.GamesResponse response = JsonConvert.DeserializeObject<WebApi.GamesResponse>(
                                 await webClient.GetAsync(_serverUri + string.Format("api/games?types=active&username="
                                 + Uri.EscapeDataString(name) + "&count=100" + onlyIds + "&ignoreGames=" + finalGameGuidsStr
@@ -394,7 +394,7 @@ namespace DoDaWord.Common.Model
                             else
                             {
 
-                                if ((int)getType == (int)ApiTranscoder.ResultTypes.OnlyIds)
+                                if (getType == ApiTranscoder.ResultTypes.OnlyIds)
                                 {
                                     shouldGet = true;
                                     ApiTranscoder apiTranscoder = new ApiTranscoder
@@ -410,13 +410,13 @@ namespace DoDaWord.Common.Model
                                 {
                                     List<WebApi.Game> apiGames = response.Games ?? new List<WebApi.Game>();
                                     var currentGameGuids = from x in apiGames select x.Guid;
-                                    var guids2 = currentGameGuids.ToLookup(x => x);
+                                    var currentGuids = currentGameGuids.ToLookup(x => x);
 
-                                    List<Game> missingGames = (from x in games where guids2.Contains(x.Guid) || x.Id < 0 || guids.Contains(x.Guid) select x).ToList();
-                                    if (missingGames.Count != games.Count)
+                                    List<Game> remainingGames = (from x in games where currentGuids.Contains(x.Guid) || x.Id < 0 || finalGuids.Contains(x.Guid) select x).ToList();
+                                    if (remainingGames.Count != games.Count)
                                     {
                                         games.Clear();
-                                        games.AddRange(missingGames);
+                                        games.AddRange(remainingGames);
                                     }
 
                                     ApiTranscoder apiTranscoder = new ApiTranscoder
