@@ -51,12 +51,12 @@ namespace DoDaWord
       }
       this.MsgBoxMgr = new MsgBoxMgr(this);
       this.GameMgr = new DoDaWord.Common.Model.GameMgr(this.Settings, this.MsgBoxMgr, "Windows");
-      bool reed = false;
+      bool gamesRead = false;
       var tf = new TaskFactory().StartNew(
               async () =>
               {
                 await this.GameMgr.ReadGames();
-                reed = true;
+                gamesRead = true;
               },
               TaskCreationOptions.LongRunning);
 

@@ -67,13 +67,13 @@ namespace DoDaWord
             var msgBox = App.MsgBoxMgr.Show("Logon", "Logon in progress...", null, null, null, null);
             try
             {
-                var phoneInstallationId = await App.GameMgr.WebApiClient.Logon(username, password);
+                var serverUsername = await App.GameMgr.WebApiClient.Logon(username, password);
 
-                // If server didn't return a phone installation id then we're probably doing an offline game.
-                if (phoneInstallationId == null)
-                    phoneInstallationId = username; // So we fake a phone installation id.
+                // If server didn't return a username then we're probably doing an offline game.
+                if (serverUsername == null)
+                    serverUsername = username; // So we use the one given.
 
-                App.Settings.SetCredentials(phoneInstallationId, password);
+                App.Settings.SetCredentials(serverUsername, password);
                 App.GameMgr.Games.Clear();
 
                 await GetGamesFromServerSaveThemAndRefreshAsync(msgBox);
@@ -109,14 +109,14 @@ namespace DoDaWord
 
         protected async Task RegisterInteractive(string username, string password, string email)
         {
-            var messageBox2 = App.MsgBoxMgr.Show("DoDaWord", "Please wait while DoDaWord is registering.", null, null, null, null);
+            var msgBox = App.MsgBoxMgr.Show("DoDaWord", "Please wait while DoDaWord is registering.", null, null, null, null);
             try
             {
                 await App.GameMgr.WebApiClient.RegisterUserAsync(username, password, email);
             }
             finally
             {
-                App.MsgBoxMgr.Close(messageBox2);
+                App.MsgBoxMgr.Close(msgBox);
             }
         }
 
@@ -264,9 +264,9 @@ namespace DoDaWord
         private async Task<string> SupplyEmail()
         {
             var email = new TaskCompletionSource<string>();
-            var et = new EditText[] { new EditText() { Label = "Email:", Text = "" } };
+            var editTexts = new EditText[] { new EditText() { Label = "Email:", Text = "" } };
             var mbxResult = App.MsgBoxMgr.Show("Register", "Supply an email adress to be able to reset your account.",
-                new string[] { "Ok", "Skip" }, null, et, msgBoxResult =>
+                new string[] { "Ok", "Skip" }, null, editTexts, msgBoxResult =>
                 {
                     App.MsgBoxMgr.Close(msgBoxResult.MsgBox);
                     email.SetResult(msgBoxResult.BtnBottomStr == "Ok" ? msgBoxResult.ResultStrs.First() : "");

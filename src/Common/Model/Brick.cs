@@ -8,24 +8,24 @@ namespace DoDaWord.Common.Model
     {
         public struct BrickCacheKey
         {
-            public int heightM;
-            public int widthM;
-            bool selectedM;
-            Tile.TileTypes typeM;
+            public int Height;
+            public int Width;
+            bool _selected;
+            Tile.TileTypes _type;
             char _letter;
 
             public BrickCacheKey(int height, int width, bool selected, Tile.TileTypes type, char letter)
             {
-                heightM = height;
-                widthM = width;
-                selectedM = selected;
-                typeM = type;
+                Height = height;
+                Width = width;
+                _selected = selected;
+                _type = type;
                 _letter = letter;
             }
 
             public override int GetHashCode()
             {
-                return (selectedM ? 1 : 0) << 2 | (int)typeM | _letter << 24 | heightM << 16 | widthM << 8;
+                return (_selected ? 1 : 0) << 2 | (int)_type | _letter << 24 | Height << 16 | Width << 8;
             }
 
             public override bool Equals(Object obj)
@@ -40,7 +40,7 @@ namespace DoDaWord.Common.Model
                 }
 
                 BrickCacheKey bck = (BrickCacheKey)obj;
-                return (heightM == bck.heightM) && (widthM == bck.widthM) && (selectedM == bck.selectedM) && (typeM == bck.typeM) && (_letter == bck._letter);
+                return (Height == bck.Height) && (Width == bck.Width) && (_selected == bck._selected) && (_type == bck._type) && (_letter == bck._letter);
             }
         }
 
@@ -265,15 +265,15 @@ namespace DoDaWord.Common.Model
             inGr.ResetMatrix();
         }
 
-        private SKBitmap GetAndOrCreateSelectionIdImage(SKCanvas inGr, SKBitmap brickImage, TileBoardMgr bricks, float emSize, int selectionId)
+        private SKBitmap GetAndOrCreateSelectionIdImage(SKCanvas inGr, SKBitmap brickImage, TileBoardMgr tileBoardMgr, float emSize, int selectionId)
         {
             SKBitmap selectionIdImage = null;
 
             emSize = (float)Math.Round(emSize);
 
-            if (bricks.SelectionIdImageCache.ContainsKey(selectionId) && bricks.SelectionIdImageCache[selectionId].EmSize == emSize && bricks.SelectionIdImageCache[selectionId].TileImage == brickImage)
+            if (tileBoardMgr.SelectionIdImageCache.ContainsKey(selectionId) && tileBoardMgr.SelectionIdImageCache[selectionId].EmSize == emSize && tileBoardMgr.SelectionIdImageCache[selectionId].TileImage == brickImage)
             {
-                selectionIdImage = bricks.SelectionIdImageCache[selectionId].Image;
+                selectionIdImage = tileBoardMgr.SelectionIdImageCache[selectionId].Image;
             }
             if (selectionIdImage == null)
             {
@@ -292,9 +292,9 @@ namespace DoDaWord.Common.Model
                         gr.DrawText(val, reqRect.Left + reqRect.Width / 2, reqRect.Top + reqRect.Height / 2 + emSize * .2f, font);
                     }
                 }
-                if (bricks.SelectionIdImageCache.ContainsKey(selectionId))
-                    bricks.SelectionIdImageCache[selectionId].Image.Dispose();
-                bricks.SelectionIdImageCache[selectionId] = new SelectionIdCacheValue(selectionId, emSize, selectionIdImage, brickImage);
+                if (tileBoardMgr.SelectionIdImageCache.ContainsKey(selectionId))
+                    tileBoardMgr.SelectionIdImageCache[selectionId].Image.Dispose();
+                tileBoardMgr.SelectionIdImageCache[selectionId] = new SelectionIdCacheValue(selectionId, emSize, selectionIdImage, brickImage);
             }
             return selectionIdImage;
         }

@@ -45,7 +45,7 @@ namespace DoDaWord.Common.Model
 		List<Brick> _bottomRightBricks = new List<Brick>();
 
 		GameMgr.View _currView = GameMgr.View.GAME;
-		Brick _x2Id;
+		Brick _x2Brick;
 		DateTime _viewShownTime;
 		DateTime _viewLastUpdateTime;
 		SKBitmap _cachedMessage = new SKBitmap(1, 1);
@@ -136,13 +136,13 @@ namespace DoDaWord.Common.Model
 							AddDemoRows(now, tileboardMgr, 5, game);
 							_viewShownTime = now;
 							_viewLastUpdateTime = now.AddSeconds(-1);
-							_x2Id = tileboardMgr.SelectRandomBrick("x", 1, game);
+							_x2Brick = tileboardMgr.SelectRandomBrick("x", 1, game);
 							SelectDemoWordBricks(tileboardMgr, true, game);
 						}
 						else if (_viewLastUpdateTime.Second != now.Second)
 						{
 							_viewLastUpdateTime = now;
-							tileboardMgr.SelectBrick(_x2Id, now.Second % 3 < 2, game);
+							tileboardMgr.SelectBrick(_x2Brick, now.Second % 3 < 2, game);
 						}
 						text = "You may select the 'x2' tile at any time.\r\nThe 'x2' tile get's you double points for\r\nyour word.\r\n \r\nTip! Save the 'x2' tile for long words.\r\n";
 						break;
@@ -152,7 +152,7 @@ namespace DoDaWord.Common.Model
 							_viewLastUpdateTime = now.AddSeconds(-1);
 							AddDemoRows(now, tileboardMgr, 5, game);
 							SelectDemoWordBricks(tileboardMgr, true, game);
-							_x2Id = tileboardMgr.SelectRandomBrick("x", 1, game);
+							_x2Brick = tileboardMgr.SelectRandomBrick("x", 1, game);
 						}
 						if (_viewLastUpdateTime.Second != now.Second)
 						{
@@ -161,7 +161,7 @@ namespace DoDaWord.Common.Model
 							{
 								AddDemoRows(now, tileboardMgr, 5, game);
 								SelectDemoWordBricks(tileboardMgr, true, game);
-								_x2Id = tileboardMgr.SelectRandomBrick("x", 1, game);
+								_x2Brick = tileboardMgr.SelectRandomBrick("x", 1, game);
 							}
 							else
 							{

@@ -254,7 +254,7 @@ namespace DoDaWord.Common.Model
 		}
 
 
-		private static char[] splitcharM = new char[] { ';'};
+		private static char[] _s_splitChars = new char[] { ';'};
 
 		private enum Utf8ParseState { PARSING_CHAR, PARSING_CR, PARSING_LF };
 

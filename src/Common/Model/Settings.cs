@@ -89,15 +89,15 @@ namespace DoDaWord.Common.Model
         
         public string DeviceId { get; set; }
         
-        bool instructionsShownM;
+        bool _instructionsShown;
         public bool InstructionsShown
         {
-            get => instructionsShownM;
+            get => _instructionsShown;
             set
             {
-                if(instructionsShownM != value)
+                if(_instructionsShown != value)
                 {
-                    instructionsShownM = value;
+                    _instructionsShown = value;
                     SettingsChangedSubmitter?.Invoke(this, new List<PropertyInfo> { getPropertyInfo<Settings>(x => x.InstructionsShown) });
                 }
             }
@@ -133,7 +133,7 @@ namespace DoDaWord.Common.Model
             _premiumVersionPurchase = null;
         }
 
-        private void Settings_settingsChangedSubmitterM(Settings settings, IEnumerable<PropertyInfo> changedProps)
+        private void Settings_SettingsChangedSubmitter(Settings settings, IEnumerable<PropertyInfo> changedProps)
         {
             using (var file = new StreamWriter(new IO.FileStream(_s_settingsFilepath, IO.FileMode.Create)))
             {
@@ -164,7 +164,7 @@ namespace DoDaWord.Common.Model
                 settings = new Settings();
             }
 
-            settings.SettingsChangedSubmitter += new SettingsChangedSubmitter(settings.Settings_settingsChangedSubmitterM);
+            settings.SettingsChangedSubmitter += new SettingsChangedSubmitter(settings.Settings_SettingsChangedSubmitter);
             return settings;
         }
 

@@ -219,7 +219,7 @@ namespace DoDaWord.Common.Model
             }
         }
 
-        Random brickRandomM = new Random();
+        Random _brickRandom = new Random();
         internal Brick SelectRandomBrick(string brickLetter, int reqIndex, Game game)
         {
             Brick found = null;
@@ -237,7 +237,7 @@ namespace DoDaWord.Common.Model
             int minSelCnt = 1;
             if (candidates.Count >= minSelCnt)
             {
-                int idx = reqIndex > -1 ? reqIndex : brickRandomM.Next(1, candidates.Count + 1);
+                int idx = reqIndex > -1 ? reqIndex : _brickRandom.Next(1, candidates.Count + 1);
                 found = candidates[idx - 1];
                 SelectBrick(found, true, game);
             }

@@ -29,7 +29,7 @@ namespace DoDaWord.Common.Model
             CreatedDate = time;
         }
 
-        public void render(SKCanvas gr, SKRect renderRect, SKPaint font, TileBoardMgr bricks)
+        public void render(SKCanvas gr, SKRect renderRect, SKPaint font, TileBoardMgr tileBoardMgr)
         {
             int halfWidth = (int)(renderRect.Width / 2f);
             if (Type == Types.WORD || Type == Types.WORD_X2 || Type == Types.WORD_USED || Type == Types.WORD_WRONG || Type == Types.HEADER || Type == Types.WORD_SHORT)
