@@ -80,7 +80,7 @@ namespace DoDaWord
                 App.Settings.UpdateGameMaxValuesIfNeeded(true, 
                     (from x in App.GameMgr.Games select (int?)x.MyGamePart.GetScore()).Max().GetValueOrDefault(), 
                     (from x in App.GameMgr.Games select (int?)x.MyGamePart.GameLevels.Count()).Max().GetValueOrDefault(),
-                    (from x in App.GameMgr.Games from y in x.MyGamePart.GameLevels select (int?)y.GetMaxWordScore()).Max().GetValueOrDefault());
+                    (from x in App.GameMgr.Games from y in x.MyGamePart.GameLevels select y.GetMaxWordScore()).Max().GetValueOrDefault());
 
      
                 App.MsgBoxMgr.SetMsg(msgBox, "Reading messages from file...");

@@ -8,7 +8,7 @@ namespace DoDaWord.Common.Model
     {
         public static PropertyInfo getPropertyInfo<T>(Expression<Func<T, object>> expression)
         {
-            LambdaExpression lamb = (LambdaExpression)expression;
+            LambdaExpression lamb = expression;
             MemberExpression memEx = lamb.Body is UnaryExpression ?
                                      (MemberExpression)((UnaryExpression)lamb.Body).Operand :
                                      (MemberExpression)lamb.Body;

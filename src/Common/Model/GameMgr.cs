@@ -993,7 +993,7 @@ namespace DoDaWord.Common.Model
                 var oneSecondLaterUtc = now.ToUniversalTime().AddSeconds(1);
                 if (oneSecondLaterUtc > game.MyGamePart.GameLevels.Last().FinishedTimeUtc)
                 {
-                    highScoreTxtState = (HighScoreTextState)((now.Second % 3) == 0 ? HighScoreTextState.HIDE : HighScoreTextState.SHOW);
+                    highScoreTxtState = (now.Second % 3) == 0 ? HighScoreTextState.HIDE : HighScoreTextState.SHOW;
                 }
             }
             string highScoreStr = $"Game over!\r\n{(highScoreTxtState != HighScoreTextState.HIDE ? "New High Score: " + _settings.HighScore + "\r\n" : " \r\n")}Old High Score: {_prevHighScore}\r\n";

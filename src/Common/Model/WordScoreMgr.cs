@@ -35,7 +35,6 @@ namespace DoDaWord.Common.Model
             {
                 SKRect btnRect = gameMgr.GetBtnRect(sceneRect, 0);
                 float delta = btnRect.Left - sceneRect.Left;
-                SKRect topKeyRect = gameMgr.GetHideTopRect(sceneRect);
                 wordScoreRect =
                     new SKRect(sceneRect.Left + sceneRect.Width / 2 + 1 * delta,
                     sceneRect.Top + delta,
