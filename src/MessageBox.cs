@@ -116,12 +116,12 @@ namespace DoDaWord
                         lbl.TextColor = TextColor;
                         _messageLayout.Children.Add(lbl);
                     }
-                    var entryLayout = DoDaWordPage.CreateEntry("");
-                    entryLayout.FontSize = btnSize;
-                    entryLayout.HorizontalOptions = LayoutOptions.Fill;
-                    entryLayout.Text = edit.Text;
-                    _messageLayout.Children.Add(entryLayout);
-                    _entries.Add(entryLayout);
+                    var entry = DoDaWordPage.CreateEntry("");
+                    entry.FontSize = btnSize;
+                    entry.HorizontalOptions = LayoutOptions.Fill;
+                    entry.Text = edit.Text;
+                    _messageLayout.Children.Add(entry);
+                    _entries.Add(entry);
                 }
             }
 

@@ -222,7 +222,7 @@ namespace DoDaWord.Common.Model
 				{
 					var extra = 0f;
 					if (view == GameMgr.View.INSTR_FOURTH)
-						extra = btnBottomRect.Width / 5 * 1.05f;
+						extra = btnBottomRect.Width / TileRow.COLUMN_COUNT * 1.05f;
 					var rect = new SKRect(btnBottomRect.Left + extra, sceneRect.Top + (float)sceneRect.Height / 9 * 4, btnBottomRect.Left + extra + btnBottomRect.Width - extra, sceneRect.Top + (float)sceneRect.Height / 9 * 4 + (float)sceneRect.Height / 9 * 3);
 					Utils.DrawText(text, gr, paint, rect);
 				}

@@ -377,8 +377,8 @@ namespace DoDaWord.Common.Model
             _prevRenderSpan += (int)(now - _prevRenderTime).TotalMilliseconds;
             _prevRenderTime = now;
 
-            var ppt = SKPointI.Round(new SKPoint(0, rect.Top));
-            gr.DrawBitmap(_bmpDbg[0], ppt.X, ppt.Y);
+            var loc = SKPointI.Round(new SKPoint(0, rect.Top));
+            gr.DrawBitmap(_bmpDbg[0], loc.X, loc.Y);
 
             btnRect.Offset(0, btnRect.Height);
             var textSizeTwo = new SKSize(btnRect.Width / 2, btnRect.Height);
@@ -405,8 +405,8 @@ namespace DoDaWord.Common.Model
                 }
                 _renderMsecs = 0;
             }
-            var plt = new SKPointI(0, (int)Math.Round(rectTwo.Top));
-            gr.DrawBitmap(_bmpDbg[1], plt.X, plt.Y);
+            var locTwo = new SKPointI(0, (int)Math.Round(rectTwo.Top));
+            gr.DrawBitmap(_bmpDbg[1], locTwo.X, locTwo.Y);
             countDbg++;
         }
 
@@ -431,9 +431,9 @@ namespace DoDaWord.Common.Model
                 if (levelElapsedSeconds < RENDER_GAME_INFO_SECONDS)
                 {
                     var col = Utils.IsPrinomex() ? Utils.GoldenColorSK : Utils.ConsonantBtnInfo.Text;
-                    double trp = 255 * ((RENDER_GAME_INFO_SECONDS - levelElapsedSeconds) / RENDER_GAME_INFO_SECONDS);
-                    trp = trp > 127 ? 255 : trp * 2;
-                    col = new SKColor(col.Red, col.Green, col.Blue, (byte)trp);
+                    double alpha = 255 * ((RENDER_GAME_INFO_SECONDS - levelElapsedSeconds) / RENDER_GAME_INFO_SECONDS);
+                    alpha = alpha > 127 ? 255 : alpha * 2;
+                    col = new SKColor(col.Red, col.Green, col.Blue, (byte)alpha);
 
                     using (SKPaint paint = new SKPaint())
                     {
@@ -460,9 +460,9 @@ namespace DoDaWord.Common.Model
                 if (goodWordSecs < RENDER_GOOD_WORD_TIME)
                 {
                     var col = Utils.IsPrinomex() ? Utils.GoldenColorSK : Utils.ConsonantBtnInfo.Text;
-                    double trp = 255 * ((RENDER_GOOD_WORD_TIME - goodWordSecs) / 8);
-                    trp = trp > 127 ? 255 : trp * 2;
-                    col = new SKColor(col.Red, col.Green, col.Blue, (byte)trp);
+                    double alpha = 255 * ((RENDER_GOOD_WORD_TIME - goodWordSecs) / 8);
+                    alpha = alpha > 127 ? 255 : alpha * 2;
+                    col = new SKColor(col.Red, col.Green, col.Blue, (byte)alpha);
 
                     using (SKPaint paint = new SKPaint())
                     {
@@ -526,22 +526,22 @@ namespace DoDaWord.Common.Model
                     }
                 }
 
-                var score2Rect = new SKRect(timeRect.Left, timeRect.Bottom - timeRect.Height / 10, timeRect.Right, timeRect.Bottom);
+                var scoreBarRect = new SKRect(timeRect.Left, timeRect.Bottom - timeRect.Height / 10, timeRect.Right, timeRect.Bottom);
                 if (!Utils.IsPrinomex())
                 {
                     using (var paint = new SKPaint { Color = Utils.SelectedBtnInfo.Bottom })
                     {
-                        gr.DrawRect(score2Rect, paint);
+                        gr.DrawRect(scoreBarRect, paint);
                     }
                 }
 
                 if (game.GetTotalScore() != 0)
                 {
-                    score2Rect.Right = score2Rect.Left + score2Rect.Width * game.MyGamePart.GetScore() / game.GetTotalScore();
+                    scoreBarRect.Right = scoreBarRect.Left + scoreBarRect.Width * game.MyGamePart.GetScore() / game.GetTotalScore();
                 }
                 using (var paint = new SKPaint { Color = Utils.IsPrinomex() ? Utils.GoldenColorSK : Utils.ConsonantBtnInfo.Bottom })
                 {
-                    gr.DrawRect(score2Rect, paint);
+                    gr.DrawRect(scoreBarRect, paint);
                 }
             }
         }
@@ -818,22 +818,22 @@ namespace DoDaWord.Common.Model
                 }
                 if (!String.IsNullOrEmpty(str))
                 {
-                    using (SKPaint paint3 = new SKPaint())
+                    using (SKPaint textPaint = new SKPaint())
                     {
-                        paint3.TextSize = btnEmSize;
-                        paint3.TextAlign = SKTextAlign.Center;
-                        paint3.Color = textColor ?? (Utils.IsPrinomex() ? SKColors.White : SKColors.Black);
-                        paint3.Typeface = Utils.GetDoDaWordSKTypeFace();
-                        float charHeight = Utils.GetCharHeight(str, paint3);
+                        textPaint.TextSize = btnEmSize;
+                        textPaint.TextAlign = SKTextAlign.Center;
+                        textPaint.Color = textColor ?? (Utils.IsPrinomex() ? SKColors.White : SKColors.Black);
+                        textPaint.Typeface = Utils.GetDoDaWordSKTypeFace();
+                        float charHeight = Utils.GetCharHeight(str, textPaint);
                         if (!string.IsNullOrEmpty(str))
                         {
                             float shadow = 1;
-                            paint3.TextAlign = SKTextAlign.Center;
-                            paint3.Color = SKColors.Black;
-                            gr.DrawText(str, textRect.Left + (textRect.Width) / 2 + shadow, textRect.Top + (textRect.Height) / 2 + 0.6f * charHeight / 2 + shadow, paint3);
-                            paint3.Color = btnColorInfo.Value.Text;
-                            paint3.TextAlign = SKTextAlign.Center;
-                            gr.DrawText(str, textRect.Left + (textRect.Width) / 2, textRect.Top + (textRect.Height) / 2 + 0.6f * charHeight / 2, paint3);
+                            textPaint.TextAlign = SKTextAlign.Center;
+                            textPaint.Color = SKColors.Black;
+                            gr.DrawText(str, textRect.Left + (textRect.Width) / 2 + shadow, textRect.Top + (textRect.Height) / 2 + 0.6f * charHeight / 2 + shadow, textPaint);
+                            textPaint.Color = btnColorInfo.Value.Text;
+                            textPaint.TextAlign = SKTextAlign.Center;
+                            gr.DrawText(str, textRect.Left + (textRect.Width) / 2, textRect.Top + (textRect.Height) / 2 + 0.6f * charHeight / 2, textPaint);
                         }
                     }
                 }
@@ -1539,8 +1539,8 @@ namespace DoDaWord.Common.Model
 
         public static SKRect GetMsgBoxFrameRect(SKRect msgBoxImageRect)
         {
-            var btnWidth = Utils.IsPrinomex()? 0.1f * msgBoxImageRect.Width : 0.06f * msgBoxImageRect.Width;
-            return new SKRect(msgBoxImageRect.Left + btnWidth, msgBoxImageRect.Top + btnWidth, msgBoxImageRect.Left + btnWidth + msgBoxImageRect.Width - (2 * btnWidth), msgBoxImageRect.Top + btnWidth + msgBoxImageRect.Height - (2.2f * btnWidth));
+            var frameMargin = Utils.IsPrinomex()? 0.1f * msgBoxImageRect.Width : 0.06f * msgBoxImageRect.Width;
+            return new SKRect(msgBoxImageRect.Left + frameMargin, msgBoxImageRect.Top + frameMargin, msgBoxImageRect.Left + frameMargin + msgBoxImageRect.Width - (2 * frameMargin), msgBoxImageRect.Top + frameMargin + msgBoxImageRect.Height - (2.2f * frameMargin));
         }
 
 

@@ -45,9 +45,9 @@ namespace DoDaWord.Common.Model
 
         internal static int GetBrickMargin(SKRectI sceneRect)
         {
-            int tileWidth = sceneRect.Width / 5;
+            int tileWidth = sceneRect.Width / TileRow.COLUMN_COUNT;
             int tileHeight = sceneRect.Height / 9;
-            tileWidth = sceneRect.Width / 5;
+            tileWidth = sceneRect.Width / TileRow.COLUMN_COUNT;
             tileHeight = sceneRect.Height / 9;
             return Math.Min(tileWidth, tileHeight) / 15;
         }
@@ -55,7 +55,7 @@ namespace DoDaWord.Common.Model
         public void Render(SKCanvas gr, SKRect sceneRect, double timeTilAdvance, double advanceInterval, float letterEmSize, SKRect btnBottomRect, DateTime now, Game game)
         {
             float tileMargin = sceneRect.Bottom - btnBottomRect.Bottom;
-            float tileWidth = (btnBottomRect.Width + 2 * tileMargin - 2 * tileMargin * 5) / 5;
+            float tileWidth = (btnBottomRect.Width + 2 * tileMargin - 2 * tileMargin * TileRow.COLUMN_COUNT) / TileRow.COLUMN_COUNT;
             float tileHeight = sceneRect.Height / 9 - 2 * tileMargin;
 
             {
