@@ -217,6 +217,7 @@ namespace DoDaWord.Tests
                 device.Tap(message);
                 device.Tap("Delete");
                 device.Until(() => ServerMessages(sender).Single(x => x.Text == "Hello there").States.Any(x => x.Value == ServerApi.Message.State.States.Deleted));
+                device.Until(() => device.App.GameMgr.MessageMgr.Messages.All(x => x.Text != "Hello there"));
                 Assert.DoesNotContain("Hello there", device.WaitFor("Hi back"));
             }
         }
